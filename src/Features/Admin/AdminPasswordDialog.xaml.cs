@@ -1,0 +1,57 @@
+using System.Windows;
+using System.Windows.Input;
+
+namespace Brilalin.LordaZo.Features.Admin;
+
+public partial class AdminPasswordDialog : Window
+{
+    private const string AdminPassword = "ADMIN_PASSWORD_PLACEHOLDER";
+
+    /// <summary>
+    /// Becomes true only after a matching password. Cancel and closing the window leave it false.
+    /// </summary>
+    public bool IsAuthenticated { get; private set; }
+
+    public AdminPasswordDialog()
+    {
+        InitializeComponent();
+        PasswordBox.Focus();
+    }
+
+    private void ConfirmButton_Click(object sender, RoutedEventArgs e)
+    {
+        TryAuthenticate();
+    }
+
+    private void CancelButton_Click(object sender, RoutedEventArgs e)
+    {
+        DialogResult = false;
+        Close();
+    }
+
+    private void PasswordBox_KeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key == Key.Enter)
+        {
+            TryAuthenticate();
+        }
+    }
+
+    private void TryAuthenticate()
+    {
+        // On mismatch the dialog stays open and the box is emptied and refocused, so the next
+        // attempt starts blank.
+        if (PasswordBox.Password == AdminPassword)
+        {
+            IsAuthenticated = true;
+            DialogResult = true;
+            Close();
+        }
+        else
+        {
+            ErrorText.Text = "Senha incorreta.";
+            PasswordBox.Clear();
+            PasswordBox.Focus();
+        }
+    }
+}
