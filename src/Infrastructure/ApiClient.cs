@@ -27,7 +27,11 @@ namespace Brilalin.LordaZo.Infrastructure
         private readonly SemaphoreSlim _refreshLock = new(1, 1);
         private const string LocalSessionHeader = "X-Local-Session";
 
+#if DEBUG
+        static readonly string BaseUrl = Brilalin.LordaZo.Brand.BrandInfo.Current.DevApiBaseUrl;
+#else
         static readonly string BaseUrl = Brilalin.LordaZo.Brand.BrandInfo.Current.ApiBaseUrl;
+#endif
 
         private static readonly JsonSerializerOptions JsonOptions = new()
         {

@@ -11,7 +11,6 @@ namespace Brilalin.LordaZo.Infrastructure;
 /// Desligar é IRREVERSÍVEL sem reinstalar o Windows 11:
 /// o app NUNCA muda a configuração, só diagnostica e orienta o operador.
 /// </summary>
-internal enum SmartAppControlState { Off, Enforced, Evaluation, Unknown, Unavailable }
 
 /// <summary>
 /// Reads the Smart App Control state from the registry and never writes it.

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using Brilalin.LordaZo.Features.POS;
 
 namespace Brilalin.LordaZo.Infrastructure;
 
@@ -72,4 +71,29 @@ public class TabStateStorage
             return null;
         }
     }
+}
+
+/// <summary>
+/// The open sale tabs as saved to disk, with the cash register they were opened under.
+/// </summary>
+public class StoredTabState
+{
+    public Guid? CashRegisterId { get; set; }
+    public Guid? ActiveTabId { get; set; }
+    public List<StoredTab> Tabs { get; set; } = [];
+}
+
+public class StoredTab
+{
+    public Guid Id { get; set; }
+    public int Number { get; set; }
+    public string? Label { get; set; }
+    public DateTime CreatedAt { get; set; }
+    public Guid? RetainedFromCashRegisterId { get; set; }
+    public decimal DeliveryFee { get; set; }
+    public Guid? CustomerOrderId { get; set; }
+    public Guid? TableTabId { get; set; }
+    public int? TableNumber { get; set; }
+    public List<Guid> TableOrderIds { get; set; } = [];
+    public List<Brilalin.LordaZo.Core.Models.Cart.CartItemDto>? Items { get; set; }
 }

@@ -21,7 +21,7 @@ public class CashMovementService : ICashMovementService
     /// </summary>
     public static bool RequiresLeaderPin(UserRole role) => role < UserRole.Leader;
 
-    public async Task<(RecordedCashMovement? movement, string? error)> RecordAsync(CashMovementRequest request)
+    public async Task<(RecordedCashMovement? Movement, string? Error)> RecordAsync(CashMovementRequest request)
     {
         // A store, an open cash register and a signed-in user are all required; the terminal id
         // may be null.

@@ -56,7 +56,7 @@ public class CashRegisterService : ICashRegisterService
     /// o operador (sem PIN na loja, PIN errado...). Offline: queda de rede gera fechamento
     /// local para a fila de sync.
     /// </summary>
-    public async Task<(CloseCashRegisterResponse? Response, string? FailureMessage)> CloseCashRegisterAsync(
+    public async Task<(CloseCashRegisterResponse? Response, string? Error)> CloseCashRegisterAsync(
         Guid storeId,
         Guid cashRegisterId,
         List<PaymentMethodCount> paymentCounts,
@@ -293,7 +293,7 @@ public class CashRegisterService : ICashRegisterService
                     aggregateId: cashRegisterId.ToString(),
                     aggregateType: "CashRegister",
                     eventType: "TerminalAttached",
-                    payload: payload,
+                    eventData: payload,
                     storeId: storeId.ToString(),
                     cashRegisterId: cashRegisterId.ToString());
             }
@@ -311,7 +311,7 @@ public class CashRegisterService : ICashRegisterService
     /// queued path below; any other error, or a non-success status, returns Failed with no event
     /// published.
     /// </summary>
-    public async Task<DetachOutcome> DetachTerminalAsync(Guid storeId, Guid cashRegisterId, Guid posTerminalId)
+    public async Task<DetachOutcome?> DetachTerminalAsync(Guid storeId, Guid cashRegisterId, Guid posTerminalId)
     {
         if (!_sessionService.IsOffline)
         {
@@ -373,7 +373,7 @@ public class CashRegisterService : ICashRegisterService
             aggregateId: cashRegisterId.ToString(),
             aggregateType: "CashRegister",
             eventType: "TerminalDetached",
-            payload: payload,
+            eventData: payload,
             storeId: storeId.ToString(),
             cashRegisterId: cashRegisterId.ToString());
     }
@@ -412,12 +412,12 @@ public class CashRegisterService : ICashRegisterService
             Id: localCashRegisterId,
             StoreId: storeId,
             PosTerminalId: posTerminalId,
-            OpenedByUserId: operatorUserId,
+            OwnerId: operatorUserId,
             Status: "Open",
             OpenedAt: DateTime.UtcNow,
             ClosedAt: null,
             InitialCashAmount: initialCashAmount,
-            Currency: "BRL");
+            InitialCashCurrency: "BRL");
     }
 
     private CloseCashRegisterResponse BuildLocalCloseResponse(Guid cashRegisterId, List<PaymentMethodCount> paymentCounts)
@@ -426,10 +426,10 @@ public class CashRegisterService : ICashRegisterService
         var operatorName = _sessionService.CashierName ?? string.Empty;
 
         // Offline there are no server totals, so expected amount and difference are 0 and the
-        // counted amount is echoed; IsBalanced is always true for a local close.
+        // counted amount is echoed; the close is flagged as offline.
         var paymentSummary = paymentCounts
             .Select(pc => new PaymentMethodClosingEntry(
-                Method: pc.PaymentMethod,
+                PaymentMethodType: pc.PaymentMethod,
                 ExpectedAmount: 0m,
                 ActualAmount: pc.ActualAmount,
                 Difference: 0m,
@@ -437,17 +437,13 @@ public class CashRegisterService : ICashRegisterService
             .ToList();
 
         return new CloseCashRegisterResponse(
-            Id: cashRegisterId,
-            ClosedByUserId: operatorUserId,
-            ClosedByUserName: operatorName,
+            CashRegisterId: cashRegisterId,
+            OwnerId: operatorUserId,
+            OwnerName: operatorName,
             OpenedAt: DateTime.UtcNow,
             ClosedAt: DateTime.UtcNow,
-            PaymentsSummary: paymentSummary,
-            IsBalanced: true,
-            Notes: null,
-            Movements: null,
-            RecordedOpeningAmount: null,
-            RecordedCashIn: null,
-            RecordedCashOut: null);
+            ClosingEntries: paymentSummary,
+            IsOffline: true,
+            Movements: null);
     }
 }

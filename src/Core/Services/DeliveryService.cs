@@ -93,7 +93,7 @@ public class DeliveryService : IDeliveryService
             : $"O servidor recusou a operação ({(int)statusCode}).";
     }
 
-    public async Task<(DeliverySessionDto? Result, string? Error)> OpenSessionAsync(
+    public async Task<(DeliverySessionDto? Session, string? Error)> OpenSessionAsync(
         Guid storeId, Guid cashRegisterId, decimal defaultDeliveryFee)
     {
         return await SendAsync<DeliverySessionDto>(
@@ -101,7 +101,7 @@ public class DeliveryService : IDeliveryService
             new OpenDeliverySessionRequest { CashRegisterId = cashRegisterId, DefaultDeliveryFee = defaultDeliveryFee });
     }
 
-    public async Task<(bool Ok, string? Error)> CloseSessionAsync(Guid storeId)
+    public async Task<(bool Success, string? Error)> CloseSessionAsync(Guid storeId)
     {
         var (result, error) = await SendAsync<DeliverySessionDto>(
             $"/{storeId}/delivery/session/close", new { });
@@ -125,7 +125,7 @@ public class DeliveryService : IDeliveryService
         }
     }
 
-    public async Task<(DeliveryOrderDto? Result, string? Error)> AcceptAsync(
+    public async Task<(DeliveryOrderDto? Order, string? Error)> AcceptAsync(
         Guid storeId, Guid deliveryOrderId, string? paymentMethod = null)
     {
         return await SendAsync<DeliveryOrderDto>(
@@ -133,7 +133,7 @@ public class DeliveryService : IDeliveryService
             new { deviceId = "Desktop", paymentMethod });
     }
 
-    public async Task<(DeliveryOrderDto? Result, string? Error)> AdvanceAsync(
+    public async Task<(DeliveryOrderDto? Order, string? Error)> AdvanceAsync(
         Guid storeId, Guid deliveryOrderId, string step)
     {
         return await SendAsync<DeliveryOrderDto>(
@@ -155,14 +155,14 @@ public class DeliveryService : IDeliveryService
         }
     }
 
-    public async Task<(DeliveryOrderDto? Result, string? Error)> RetrySaleAsync(
+    public async Task<(DeliveryOrderDto? Order, string? Error)> RetrySaleAsync(
         Guid storeId, Guid deliveryOrderId)
     {
         return await SendAsync<DeliveryOrderDto>(
             $"/{storeId}/delivery/orders/{deliveryOrderId}/retry-sale", new { });
     }
 
-    public async Task<(DeliveryOrderDto? Result, string? Error)> CancelAsync(
+    public async Task<(DeliveryOrderDto? Order, string? Error)> CancelAsync(
         Guid storeId, Guid deliveryOrderId, string reason)
     {
         return await SendAsync<DeliveryOrderDto>(
@@ -170,7 +170,7 @@ public class DeliveryService : IDeliveryService
             new { reason, deviceId = "Desktop" });
     }
 
-    public async Task<(DeliveryOrderDto? Result, string? Error)> RejectAsync(
+    public async Task<(DeliveryOrderDto? Order, string? Error)> RejectAsync(
         Guid storeId, Guid deliveryOrderId, string reason)
     {
         return await SendAsync<DeliveryOrderDto>(

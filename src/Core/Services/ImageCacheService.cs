@@ -22,11 +22,6 @@ public class ImageCacheService : IImageCacheService
     {
     }
 
-    public ImageCacheService(ApiClient apiClient, string cacheDirectory)
-        : this(apiClient, cacheDirectory, new Imaging.WicImageDerivativeGenerator(), null)
-    {
-    }
-
     // Verdadeiro até o primeiro 404: servidor antigo sem o endpoint de miniatura cai direto pro
     // derivado local, em vez de bater no fallback a cada imagem.
     private volatile bool _serverServesDerivatives = true;

@@ -18,3 +18,12 @@ public interface IOfflineAuthService
 /// None comes first so the default value means no failure.
 /// </summary>
 public enum OfflineLoginFailure { None, UserNotFound, OfflineLoginDisabled, NoCredentialCached, InvalidPassword }
+
+/// <summary>
+/// Succeeded carries the saved session and the response the login flow uses; otherwise Failure says why.
+/// </summary>
+public sealed record OfflineLoginResult(
+    bool Succeeded,
+    Brilalin.LordaZo.Core.Data.Entities.LocalSession? Session,
+    Brilalin.LordaZo.Core.Models.Auth.AuthenticationResponse? Response,
+    OfflineLoginFailure Failure = OfflineLoginFailure.None);

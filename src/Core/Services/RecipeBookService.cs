@@ -46,10 +46,10 @@ public class RecipeBookService : IRecipeBookService
         // returned and flagged stale, without calling the server.
         if (server is not null && DateTime.UtcNow - snapshot.ServerFetchedAt < ServerFreshness)
         {
-            return new RecipeBookListResult(server, IsStale: false);
+            return new RecipeBookListResult(server, IsFromCache: false);
         }
 
-        return new RecipeBookListResult(snapshot.Local, IsStale: true);
+        return new RecipeBookListResult(snapshot.Local, IsFromCache: true);
     }
 
     public async Task<IReadOnlyList<RecipeSummaryDto>?> RefreshRecipesAsync(Guid storeId, CancellationToken cancellationToken = default)

@@ -1160,7 +1160,7 @@ public class SyncService : ISyncService
             StoreId: _sessionService.StoreId.Value,
             IssuedAt: issuedAtUtc,
             OfflineCredentialVersion: localSession.OfflineCredentialVersion,
-            Proof: BuildCredentialProof(
+            CredentialProof: BuildCredentialProof(
                 credentialHash,
                 localSessionId: localSession.Id,
                 userId: _sessionService.UserId.Value,

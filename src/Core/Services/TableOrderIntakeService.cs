@@ -77,7 +77,7 @@ public class TableOrderIntakeService : ITableOrderIntakeService
                 // The ticket prints after the id is recorded; if printing throws, the order stays
                 // claimed and is not printed again.
                 await _printService.PrintKitchenTicketAsync(
-                    TableOrderIntake.BuildTicket(order, _sessionService.StoreName), reprint: true);
+                    TableOrderIntake.BuildTicket(order, _sessionService.StoreName), bypassEnabledCheck: true);
             }
             catch (Exception)
             {

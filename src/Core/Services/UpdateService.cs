@@ -93,7 +93,7 @@ public class UpdateService : IUpdateService
             : null;
 
         UpdateLog.Write($"Download: start -> {AvailableVersion}");
-        await _updateManager.DownloadUpdatesAsync(_updateInfo, progressAction, false, cancellationToken);
+        await _updateManager.DownloadUpdatesAsync(_updateInfo, progressAction, cancellationToken);
         UpdateLog.Write("Download: complete.");
     }
 

@@ -20,3 +20,13 @@ public class CounterKitchenTicketRequest
     /// </summary>
     public List<CounterKitchenItemRequest> Items { get; set; } = [];
 }
+
+/// <summary>Linha do pedido do caixa enviada à cozinha.</summary>
+public class CounterKitchenItemRequest
+{
+    public string Name { get; set; } = string.Empty;
+    public int Quantity { get; set; }
+    public string? Note { get; set; }
+    public List<string> Details { get; set; } = [];
+    public bool Takeaway { get; set; }
+}

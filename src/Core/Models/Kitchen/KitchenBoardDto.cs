@@ -37,3 +37,13 @@ public class KitchenTicketDto
     public string Status { get; set; } = string.Empty;
     public List<KitchenTicketItemDto> Items { get; set; } = [];
 }
+
+public class KitchenTicketItemDto
+{
+    public string Name { get; set; } = string.Empty;
+    public int Quantity { get; set; }
+    public string? Note { get; set; }
+    /// <summary>Variação, adicionais e componentes, uma linha cada.</summary>
+    public List<string> Details { get; set; } = [];
+    public bool Takeaway { get; set; }
+}

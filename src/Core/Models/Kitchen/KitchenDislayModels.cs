@@ -25,3 +25,11 @@ public static class KitchenTicketStatuses
     public const string Delivered = "Delivered";
     public const string Cancelled = "Cancelled";
 }
+
+/// <summary>Como o cliente consome o pedido. Valores espelham o servidor.</summary>
+public static class KitchenTicketServiceModes
+{
+    public const string DineIn = "DineIn";
+    public const string Takeaway = "Takeaway";
+    public const string Delivery = "Delivery";
+}

@@ -9,3 +9,9 @@ public class ClientCompatibilityDto
     public string MinVariantsMobileVersion { get; set; } = string.Empty;
     public List<OutdatedTerminalDto> OutdatedTerminals { get; set; } = [];
 }
+
+public class OutdatedTerminalDto
+{
+    public string Name { get; set; } = string.Empty;
+    public string Version { get; set; } = string.Empty;
+}

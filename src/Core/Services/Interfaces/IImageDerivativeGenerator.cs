@@ -10,6 +10,8 @@ public sealed record ImageDerivative(byte[] Bytes, string Extension, int Width, 
 public interface IImageDerivativeGenerator
 {
     /// <summary>
+    /// Returns null rather than throwing when no derivative can be made; maxWidth bounds the output
+    /// width.
     /// Returns null when the bytes are empty or cannot be decoded; a non-null result is already
     /// bounded to maxWidth.
     /// </summary>
