@@ -1,6 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using Brilalin.LordaZo.Core.Data.Repositories;
 using Brilalin.LordaZo.Core.Models.Auth;
@@ -81,14 +79,8 @@ public class CashRegisterTests : IDisposable
         var payload = JsonSerializer.Deserialize<CashMovementRecordedEventPayload>(evt.Payload)!;
         Assert.Equal(("Withdrawal", "SafeDeposit", 42.5m, movement!.Note), (payload.Type, payload.Reason, payload.Amount, payload.Note));
 
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var received = ReadAllAsync(listener);
-        Session.PrinterSettings = new PrinterSettings
-        {
-            ConnectionType = "Network",
-            ConnectionString = $"127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}"
-        };
+        using var printer = new TestPrinter();
+        Session.PrinterSettings = printer.Settings;
         var printed = await _db.Get<IPrintService>().PrintCashMovementReceiptAsync(new CashMovementReceiptData
         {
             StoreName = "Loja", OperatorName = "Ana", Type = movement.Type, Reason = movement.Reason,
@@ -96,8 +88,7 @@ public class CashRegisterTests : IDisposable
         });
 
         Assert.True(printed);
-        var text = TextLines(await received, PrinterCharset.Cp860);
-        listener.Stop();
+        var text = await printer.ReceivedLinesAsync();
         Assert.Contains(text, l => l.Contains("SANGRIA"));
         Assert.Contains(text, l => l.Contains(42.5m.ToString("N2")));
     }
@@ -145,7 +136,7 @@ public class CashRegisterTests : IDisposable
                 ActualAmount = e.ActualAmount, Difference = e.Difference
             }).ToList()
         };
-        var text = TextLines(CashRegisterReportBuilder.Build(report, 48, PrinterCharset.Cp860), PrinterCharset.Cp860);
+        var text = EscPosText.Lines(CashRegisterReportBuilder.Build(report, 48, PrinterCharset.Cp860), PrinterCharset.Cp860);
         Assert.Contains(text, l => l.Contains("Esperado") && l.Contains(300m.ToString("N2")));
         Assert.Contains(text, l => l.Contains("Contado") && l.Contains(290m.ToString("N2")));
         Assert.Contains(text, l => l.Contains("DIFERENCA TOTAL") && l.Contains(10m.ToString("N2")));
@@ -227,13 +218,13 @@ public class CashRegisterTests : IDisposable
 
         foreach (var bytes in new[] { receipt, report, ticket })
         {
-            var lines = TextLines(bytes, charset);
+            var lines = EscPosText.Lines(bytes, charset);
             Assert.NotEmpty(lines);
             Assert.All(lines, l => Assert.True(l.Length <= columns, $"'{l}' passa de {columns} colunas"));
             if (charset == PrinterCharset.Ascii)
                 Assert.All(bytes, b => Assert.True(b < 0x80));
         }
-        Assert.Contains(TextLines(receipt, charset), l => l.Contains(charset == PrinterCharset.Ascii ? "Joana Conceicao" : "Joana Conceição"));
+        Assert.Contains(EscPosText.Lines(receipt, charset), l => l.Contains(charset == PrinterCharset.Ascii ? "Joana Conceicao" : "Joana Conceição"));
     }
 
     [Theory]
@@ -252,43 +243,4 @@ public class CashRegisterTests : IDisposable
     }
 
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
-
-    private static async Task<byte[]> ReadAllAsync(TcpListener listener)
-    {
-        using var client = await listener.AcceptTcpClientAsync();
-        using var buffer = new MemoryStream();
-        await client.GetStream().CopyToAsync(buffer);
-        return buffer.ToArray();
-    }
-
-    /// <summary>The printable text of ESC/POS bytes, a string a line, with the commands taken out.</summary>
-    private static List<string> TextLines(byte[] bytes, PrinterCharset charset)
-    {
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        var encoding = charset == PrinterCharset.Cp850Selected ? Encoding.GetEncoding(850)
-            : charset == PrinterCharset.Ascii ? Encoding.ASCII : Encoding.GetEncoding(860);
-        var lines = new List<string>();
-        var line = new List<byte>();
-        for (var i = 0; i < bytes.Length; i++)
-        {
-            switch (bytes[i])
-            {
-                case 0x1B:
-                    var command = i + 1 < bytes.Length ? bytes[i + 1] : (byte)0;
-                    i += command is (byte)'@' or (byte)'m' ? 1 : command == (byte)'p' ? 4 : 2;
-                    break;
-                case 0x1C:
-                    i += 1;
-                    break;
-                case 0x0A:
-                    lines.Add(encoding.GetString(line.ToArray()));
-                    line.Clear();
-                    break;
-                default:
-                    line.Add(bytes[i]);
-                    break;
-            }
-        }
-        return lines.Where(l => l.Length > 0).ToList();
-    }
 }
