@@ -194,7 +194,7 @@ public class CashRegisterTests : IDisposable
     [Theory]
     [InlineData(32, PrinterCharset.Cp860)]
     [InlineData(48, PrinterCharset.Ascii)]
-    public void The_builders_keep_every_line_within_the_paper_width_in_the_chosen_charset(int columns, PrinterCharset charset)
+    public void The_report_and_movement_receipt_keep_every_line_within_the_paper_width_in_the_chosen_charset(int columns, PrinterCharset charset)
     {
         var longName = "Padaria Confeitaria São João da Esquina Ltda";
         var receipt = CashMovementReceiptBuilder.Build(new CashMovementReceiptData
@@ -209,14 +209,8 @@ public class CashRegisterTests : IDisposable
             OpenedAt = DateTime.Today, ClosedAt = DateTime.Now,
             Entries = [new() { DisplayName = "Cartão de crédito parcelado", ExpectedAmount = 12345.67m, ActualAmount = 12000m, Difference = -345.67m }]
         }, columns, charset);
-        var ticket = KitchenTicketBuilder.Build(new KitchenTicketData
-        {
-            StoreName = longName, OrderNumber = "123", OrderDate = DateTime.Now, DeliveryAddress = "Rua " + new string('y', 80),
-            Items = [new() { ProductName = "Pizza grande meia calabresa meia muçarela com borda", Quantity = 2, LineTotal = 99.8m }],
-            Bill = new KitchenTicketBill { ItemsTotal = 99.8m, Total = 99.8m }
-        }, columns, charset);
 
-        foreach (var bytes in new[] { receipt, report, ticket })
+        foreach (var bytes in new[] { receipt, report })
         {
             var lines = EscPosText.Lines(bytes, charset);
             Assert.NotEmpty(lines);

@@ -35,6 +35,9 @@ public static class DeliveryBoard
         _ => null,
     };
 
+    /// <summary>Pedido agendado: tem horario marcado (ScheduledFor) e vai para "Pendentes agendados".</summary>
+    public static bool IsScheduled(DeliveryOrderDto order) => order.ScheduledFor != null;
+
     /// <summary>Proximo passo que o PDV pode levar o pedido adiante.</summary>
     public static string? NextStep(string status) => status switch
     {

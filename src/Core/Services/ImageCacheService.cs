@@ -179,7 +179,7 @@ public class ImageCacheService : IImageCacheService
     /// Query strings (cache-bust) carregam pra rota.
     /// </summary>
     private static string ThumbnailUrl(string imageUrl)
-        => "/images/thumb" + (imageUrl.StartsWith('/') ? imageUrl : "/" + imageUrl);
+        => "/images/thumb/" + (imageUrl.StartsWith("/images/") ? imageUrl["/images/".Length..] : imageUrl.TrimStart('/'));
 
     /// <summary>Extensão do derivado do servidor: a mesma da URL original.</summary>
     private static string ServerDerivativeExtension(string imageUrl)

@@ -300,7 +300,7 @@ public partial class OpenCashRegisterViewModel : ObservableObject
                     aggregateId: result.Id.ToString(),
                     aggregateType: "CashRegister",
                     eventType: "CashRegisterOpened",
-                    payload: payload,
+                    eventData: payload,
                     storeId: result.StoreId.ToString(),
                     cashRegisterId: result.Id.ToString());
             }

@@ -115,7 +115,7 @@ public partial class FirstLaunchSetupViewModel : ObservableObject
 
         try
         {
-            var terminais = await _terminalService.GetTerminalsByStoreAsync(SelectedStore.Id, isActive: true);
+            var terminais = await _terminalService.GetTerminalsByStoreAsync(SelectedStore.Id, activeOnly: true);
             if (terminais is not null)
             {
                 // The match is case-insensitive, which allows for identifiers saved with different

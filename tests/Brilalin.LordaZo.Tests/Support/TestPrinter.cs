@@ -56,7 +56,7 @@ public static class EscPosText
             {
                 case 0x1B:
                     var command = i + 1 < bytes.Length ? bytes[i + 1] : (byte)0;
-                    i += command is (byte)'@' or (byte)'m' ? 1 : command == (byte)'p' ? 4 : 2;
+                    i += command is (byte)'@' or (byte)'m' or (byte)'2' ? 1 : command == (byte)'p' ? 4 : 2;
                     break;
                 case 0x1C:
                     i += 1;

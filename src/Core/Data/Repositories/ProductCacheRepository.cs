@@ -393,10 +393,13 @@ public class ProductCacheRepository : IProductCacheRepository
         if (incoming.Count > 0)
         {
             var codes = incoming.Select(b => b.Code).ToList();
-            // Códigos que mudaram de produto → também remove pelo código pra evitar PK duplicada.
-            var conflicting = await _context.LocalBarcodes
+            // Códigos que mudaram de produto → também remove pelo código, na mesma loja (índice
+            // único StoreId+Code); o mesmo código em outra loja fica.
+            var conflicting = (await _context.LocalBarcodes
                 .Where(b => codes.Contains(b.Code))
-                .ToListAsync();
+                .ToListAsync())
+                .Where(b => incoming.Any(i => i.StoreId == b.StoreId && i.Code == b.Code))
+                .ToList();
             if (conflicting.Count > 0) _context.LocalBarcodes.RemoveRange(conflicting);
             // Adding is queued after the removals, so one save deletes the old rows and inserts
             // the new ones. If that save throws, none of these changes are written.

@@ -14,6 +14,8 @@ public enum UserRole
     Leader = 20,
     /// <summary>Filial Master/Primária — Operador + Histórico + Config. Caixa + cancelamento.</summary>
     Manager = 30,
+    /// <summary>Gerente é o mesmo nível de Manager: o mínimo para configurar o terminal.</summary>
+    Gerente = Manager,
     /// <summary>
     /// Values leave gaps, so rank comparisons use numeric order, e.g. Leader (20) is at least
     /// Operator (10).

@@ -1,0 +1,79 @@
+using System.IO;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+
+namespace Brilalin.LordaZo.Infrastructure;
+
+/// <summary>
+/// Caixa aberto neste terminal, se este terminal é o dono e o usuário dono, criptografados com
+/// DPAPI para o usuário atual do Windows.
+/// </summary>
+public class CashRegisterStorage
+{
+    private readonly string _storageFile;
+
+    public CashRegisterStorage()
+    {
+        _storageFile = AppPaths.CashRegisterFile;
+    }
+
+    public CashRegisterStorage(string filePath)
+    {
+        _storageFile = filePath;
+    }
+
+    public void SaveCashRegisterId(Guid cashRegisterId, bool isOwner, Guid? ownerUserId)
+    {
+        var json = JsonSerializer.Serialize(new CashRegisterData(cashRegisterId, isOwner, ownerUserId));
+        var encrypted = ProtectedData.Protect(Encoding.UTF8.GetBytes(json), null, DataProtectionScope.CurrentUser);
+        var dir = Path.GetDirectoryName(_storageFile);
+        if (!string.IsNullOrEmpty(dir))
+        {
+            Directory.CreateDirectory(dir);
+        }
+        File.WriteAllBytes(_storageFile, encrypted);
+    }
+
+    public bool HasCashRegisterId() => Load() is not null;
+
+    public Guid? LoadCashRegisterId() => Load()?.CashRegisterId;
+
+    /// <summary>
+    /// False when nothing is saved.
+    /// </summary>
+    public bool LoadIsOwner() => Load()?.IsOwner ?? false;
+
+    public Guid? LoadOwnerUserId() => Load()?.OwnerUserId;
+
+    public void Clear()
+    {
+        if (File.Exists(_storageFile))
+        {
+            File.Delete(_storageFile);
+        }
+    }
+
+    /// <summary>
+    /// Null when nothing was saved or the file can't be decrypted or parsed.
+    /// </summary>
+    private CashRegisterData? Load()
+    {
+        if (!File.Exists(_storageFile))
+        {
+            return null;
+        }
+
+        try
+        {
+            var decrypted = ProtectedData.Unprotect(File.ReadAllBytes(_storageFile), null, DataProtectionScope.CurrentUser);
+            return JsonSerializer.Deserialize<CashRegisterData>(Encoding.UTF8.GetString(decrypted));
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
+    private record CashRegisterData(Guid CashRegisterId, bool IsOwner, Guid? OwnerUserId);
+}
