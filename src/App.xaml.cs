@@ -131,7 +131,6 @@ public partial class App : Application
         services.AddTransient<LoginViewModel>();
         services.AddTransient<MainViewModel>();
         services.AddTransient<SalesViewModel>();
-        services.AddTransient<PaymentViewModel>();
         services.AddTransient<FirstLaunchSetupViewModel>();
         services.AddTransient<OpenCashRegisterViewModel>();
         services.AddTransient<CloseCashRegisterViewModel>();

@@ -59,7 +59,7 @@ public class DeliveryService : IDeliveryService
     }
 
     /// <summary>Extrai o <c>detail</c> do ProblemDetails; quando ausente, mensagem genérica por status.</summary>
-    private static string ExtractProblemMessage(string rawBody, System.Net.HttpStatusCode statusCode)
+    internal static string ExtractProblemMessage(string rawBody, System.Net.HttpStatusCode statusCode)
     {
         try
         {

@@ -1,4 +1,3 @@
-using System.Net;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Brilalin.LordaZo.Core.Data.Repositories;
@@ -124,36 +123,10 @@ internal static class ServerCalls
         var rawBody = await response.Content.ReadAsStringAsync();
         if (!response.IsSuccessStatusCode)
         {
-            return (default, ProblemMessage(rawBody, response.StatusCode));
+            return (default, DeliveryService.ExtractProblemMessage(rawBody, response.StatusCode));
         }
 
         var value = string.IsNullOrWhiteSpace(rawBody) ? default : JsonSerializer.Deserialize<T>(rawBody, JsonOptions);
         return value is null ? (default, "Resposta vazia do servidor.") : (value, null);
-    }
-
-    public static string ProblemMessage(string rawBody, HttpStatusCode statusCode)
-    {
-        try
-        {
-            using var problem = JsonDocument.Parse(rawBody);
-            foreach (var name in new[] { "detail", "title" })
-            {
-                if (problem.RootElement.ValueKind == JsonValueKind.Object
-                    && problem.RootElement.TryGetProperty(name, out var text)
-                    && text.ValueKind == JsonValueKind.String
-                    && !string.IsNullOrWhiteSpace(text.GetString()))
-                {
-                    return text.GetString()!;
-                }
-            }
-        }
-        catch (JsonException)
-        {
-            // corpo não é ProblemDetails — cai no genérico abaixo
-        }
-
-        return statusCode == HttpStatusCode.Unauthorized
-            ? "Sessão expirada. Faça login novamente."
-            : $"O servidor recusou a operação ({(int)statusCode}).";
     }
 }

@@ -867,13 +867,13 @@ public partial class DeliveryQueueViewModel : ObservableObject
         ? MenuPause.CountLabel(
             FilteredMenuAddons.Count,
             MenuAddons.Count,
-            addons: true,
+            addonsTab: true,
             MenuProducts.Count(p => p.IsSoldOut),
             MenuAddons.Count(a => a.IsSoldOut))
         : MenuPause.CountLabel(
             FilteredMenuProducts.Count,
             MenuProducts.Count,
-            addons: false,
+            addonsTab: false,
             MenuProducts.Count(p => p.IsSoldOut),
             MenuAddons.Count(a => a.IsSoldOut));
 

@@ -117,7 +117,7 @@ public partial class EventLogViewModel : ObservableObject
         LoggedUser = _sessionService.CashierName ?? "—";
 
         // Token expiration
-        var (_, _, expiresAt, _) = _tokenStorage.LoadTokens();
+        var (_, _, expiresAt) = _tokenStorage.LoadTokens();
         if (expiresAt.HasValue)
         {
             // Only the displayed clock time is converted to local time.

@@ -11,7 +11,10 @@ public enum FiscalSaleStatus
     InProgress,
     Authorized,
     Cancelled,
-    Failed
+    Failed,
+    /// <summary>Emissão pendente ou em processamento (SaleCancellationNotice).</summary>
+    Pending,
+    Processing
 }
 
 /// <summary>Situação de sincronização de uma venda no histórico.</summary>

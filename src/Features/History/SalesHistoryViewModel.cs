@@ -451,9 +451,9 @@ public partial class SalesHistoryViewModel : ObservableObject
             var data = SaleReprint.BuildKitchenTicket(payload, sale.OrderId, sale.OccurredAt,
                 _sessionService.StoreName ?? store?.Name ?? string.Empty,
                 id => catalog.GetValueOrDefault(id));
-            // force: true is passed on both reprints. What it changes is decided inside the print
+            // bypassEnabledCheck: true is passed on both reprints. What it changes is decided inside the print
             // service.
-            return await _printService.PrintKitchenTicketAsync(data, force: true);
+            return await _printService.PrintKitchenTicketAsync(data, bypassEnabledCheck: true);
         });
     }
 
@@ -490,7 +490,7 @@ public partial class SalesHistoryViewModel : ObservableObject
                 }),
                 id => catalog.GetValueOrDefault(id));
 
-            return await _printService.PrintSalesReceiptAsync(data, force: true);
+            return await _printService.PrintSalesReceiptAsync(data, bypassEnabledCheck: true);
         });
     }
 

@@ -222,7 +222,7 @@ public partial class KitchenDisplayViewModel : ObservableObject
             _newSince.Remove(returned.TicketId);
             // Patch the held snapshot with the server's copy so the card moves now, without
             // waiting for the next poll.
-            _tickets = KitchenBoard.ApplyTicket(_tickets, returned, dismissedNow: false);
+            _tickets = KitchenBoard.ApplyTicket(_tickets, returned, dismissed: false);
             Render();
         }
         finally
@@ -257,7 +257,7 @@ public partial class KitchenDisplayViewModel : ObservableObject
             }
 
             StatusMessage = null;
-            _tickets = KitchenBoard.ApplyTicket(_tickets, returned, dismissedNow: true);
+            _tickets = KitchenBoard.ApplyTicket(_tickets, returned, dismissed: true);
             Render();
         }
         finally

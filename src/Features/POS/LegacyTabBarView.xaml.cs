@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Brilalin.LordaZo.Features.POS.ViewModels;
 
 namespace Brilalin.LordaZo.Features.POS
 {

@@ -1541,7 +1541,7 @@ namespace Brilalin.LordaZo.Features.POS
                 var viewModel = new VariantPickerDialogViewModel(
                     productDetail,
                     () => dialog.DialogResult = true,
-                    showQuantity: UseLegacySalesFlow && editing == null,
+                    stepByStep: UseLegacySalesFlow && editing == null,
                     hasMoreSteps: hasMoreSteps);
 
                 if (editing?.VariantId is { } editingVariantId)
@@ -1691,6 +1691,34 @@ namespace Brilalin.LordaZo.Features.POS
                 }
             };
             IsPaymentViewVisible = true;
+        }
+
+        /// <summary>
+        /// Venda de balcão paga vai ao painel da cozinha (KDS) quando a loja tem o módulo; mesa e
+        /// pedido de cliente já chegaram à cozinha pelo cardápio. O serviço envia em segundo plano.
+        /// </summary>
+        private void ReportSaleToKitchen(SaleTab? tab, List<CartItemDto>? items, Guid? orderId)
+        {
+            if (!IsKitchenDisplayAvailable || tab?.TableSale != null || tab?.CustomerOrderId != null
+                || orderId is not { } id || items is not { Count: > 0 } || _sessionService.StoreId is not { } storeId)
+            {
+                return;
+            }
+
+            _serviceProvider.GetService<IKitchenDisplayService>()?.ReportCounterSale(storeId, new Core.Models.Kitchen.CounterKitchenTicketRequest
+            {
+                OrderId = id,
+                Number = tab?.DisplayName ?? id.ToString()[..8].ToUpper(),
+                PosTerminalId = _sessionService.PosTerminalId,
+                OccurredAt = DateTime.UtcNow,
+                Items = items.Select(ci => new Core.Models.Kitchen.CounterKitchenItemRequest
+                {
+                    Name = ci.ProductName,
+                    Quantity = ci.Quantity,
+                    Details = [.. ci.VariationText is { Length: > 0 } v ? [v] : Array.Empty<string>(), .. ci.AddonChips.Select(c => c.Text), .. ci.ComboChips.Select(c => c.Text)],
+                    Takeaway = ci.IsTakeaway
+                }).ToList()
+            });
         }
 
         public void NavigateBackFromPayment()
@@ -2580,7 +2608,7 @@ namespace Brilalin.LordaZo.Features.POS
                     {
                         AddWizardResultToCart(ProductWizardResult.CreateConfirmed(
                             detail, presetVariation, new List<SelectedAddonItem>(),
-                            new List<ProductPackagingDto>(), isDelivery: false, selectedPackaging: null));
+                            new List<ProductPackagingDto>(), isTakeaway: false, variant: null));
                         return;
                     }
                 }

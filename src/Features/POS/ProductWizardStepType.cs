@@ -12,5 +12,11 @@ public enum ProductWizardStepType
     BinaryChoice,
     MultiSelect,
     AddonSelection,
-    PackagingSelection
+    PackagingSelection,
+
+    /// <summary>
+    /// Read by the wizard dialog's groups (IsAddonGroup): the same values as the two add-on steps.
+    /// </summary>
+    OptionalGroup = MultiSelect,
+    MinimumGroup = AddonSelection
 }

@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Brilalin.LordaZo.Core.Models.Products;
-using Brilalin.LordaZo.Features.POS.Panels;
-using Brilalin.LordaZo.UI.Controls.POS;
 
 namespace Brilalin.LordaZo.Features.POS;
 

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Brilalin.LordaZo.UI.Themes;
 
 namespace Brilalin.LordaZo.Features.TableOrdering;
 

@@ -2,7 +2,7 @@ namespace Brilalin.LordaZo.Core.Models.Sync.EventPayloads;
 
 public class PaymentData
 {
-    public Guid PaymentMethodId { get; set; }
+    public Guid? PaymentMethodId { get; set; }
     public string Method { get; set; } = string.Empty;
     public decimal Amount { get; set; }
     public string Currency { get; set; } = "BRL";
