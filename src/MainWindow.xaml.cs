@@ -46,6 +46,12 @@ public partial class MainWindow : Window
     private void MenuButton_Click(object sender, RoutedEventArgs e)
     {
         SideMenu.SetActiveSection(CurrentSection());
+        SideMenu.LastSyncText.Text = "Última: " + _viewModel.LastSyncDisplay;
+        // Módulos que a loja não tem ficam fora do menu.
+        SideMenu.DeliveryQueueButton.Visibility = SideMenu.DeliverySalesHistoryButton.Visibility =
+            _viewModel.IsDeliveryFeatureAvailable ? Visibility.Visible : Visibility.Collapsed;
+        SideMenu.TableTabsButton.Visibility = _viewModel.IsTableOrderingAvailable ? Visibility.Visible : Visibility.Collapsed;
+        SideMenu.KitchenDisplayButton.Visibility = _viewModel.IsKitchenDisplayAvailable ? Visibility.Visible : Visibility.Collapsed;
         SideMenu.Visibility = Visibility.Visible;
     }
 

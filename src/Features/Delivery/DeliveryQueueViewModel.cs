@@ -610,6 +610,7 @@ public partial class DeliveryQueueViewModel : ObservableObject
                 ? "Pedido aceito. Há item do canal sem vínculo: a nota fiscal fica bloqueada até vincular."
                 : null;
             await PollAsync();
+            OrderAccepted?.Invoke(this, new DeliveryOrderAcceptedEventArgs(accepted));
         }
         finally
         {
