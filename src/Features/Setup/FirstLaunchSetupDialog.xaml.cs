@@ -42,11 +42,11 @@ public partial class FirstLaunchSetupDialog : Window
         }
     }
 
-    private void JoinCashRegisterButton_Click(object? sender, RoutedEventArgs e)
+    private async void JoinCashRegisterButton_Click(object? sender, RoutedEventArgs e)
     {
         // The dialog closes only when the view model sets ShouldClose; otherwise it stays open
         // after the join.
-        _viewModel.JoinCashRegister();
+        await _viewModel.JoinCashRegister();
 
         // Abriu um caixa: agora sim pode fechar o setup.
         if (_viewModel.ShouldClose)
