@@ -126,6 +126,12 @@ public sealed class State
         var now = DateTime.UtcNow;
         var s = new State { Store = seed.Store, Categories = seed.Categories, PaymentMethods = seed.PaymentMethods };
         s.Store.UpdatedAt = now;
+        // The PIN goes to the terminals as a PBKDF2-SHA256 hash ("iterations:hash" and the salt,
+        // base64), the form LeaderPin.Verify checks offline.
+        var pinSalt = System.Security.Cryptography.RandomNumberGenerator.GetBytes(16);
+        s.Store.LeaderPinSalt = Convert.ToBase64String(pinSalt);
+        s.Store.LeaderPinHash = "100000:" + Convert.ToBase64String(System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(
+            s.Store.LeaderPin, pinSalt, 100000, System.Security.Cryptography.HashAlgorithmName.SHA256, 32));
         foreach (var u in seed.Users)
         {
             (u.UpdatedAt, u.Phc) = (now, Phc(u.Password, u.Id, u.CredentialVersion));

@@ -236,5 +236,20 @@ public class CashRegisterTests : IDisposable
         Assert.Equal(expected, driver?.GetType());
     }
 
+    [Theory]
+    [InlineData("1234", true)]
+    [InlineData("4321", false)]
+    [InlineData("", false)]
+    public void The_leader_pin_is_checked_offline_against_the_stores_pbkdf2_hash(string pin, bool expected)
+    {
+        var salt = new byte[16];
+        var hash = "1000:" + Convert.ToBase64String(System.Security.Cryptography.Rfc2898DeriveBytes.Pbkdf2(
+            "1234", salt, 1000, System.Security.Cryptography.HashAlgorithmName.SHA256, 32));
+
+        Assert.Equal(expected, LeaderPin.Verify(pin, hash, Convert.ToBase64String(salt)));
+        Assert.False(LeaderPin.Verify("1234", "sem-iteracoes", Convert.ToBase64String(salt)));
+        Assert.False(LeaderPin.Verify("1234", hash, null));
+    }
+
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
 }
