@@ -131,6 +131,7 @@ public partial class App : Application
         services.AddTransient<LoginViewModel>();
         services.AddTransient<MainViewModel>();
         services.AddTransient<SalesViewModel>();
+        services.AddTransient<PaymentViewModel>();
         services.AddTransient<FirstLaunchSetupViewModel>();
         services.AddTransient<OpenCashRegisterViewModel>();
         services.AddTransient<CloseCashRegisterViewModel>();
@@ -182,6 +183,7 @@ public partial class App : Application
     /// </summary>
     protected override async void OnStartup(StartupEventArgs e)
     {
+        Velopack.VelopackApp.Build().Run();
         base.OnStartup(e);
 
         DisableFocusVisuals();

@@ -114,6 +114,15 @@ public class SaleTests
     }
 
     [Fact]
+    public void CancellingASaleWhoseNfceIsBeingIssued_ShowsTheStillBeingIssuedNotice()
+    {
+        var notice = Brilalin.LordaZo.Features.History.SaleCancellationNotice.For(
+            Brilalin.LordaZo.Features.History.FiscalSaleStatus.InProgress, null, DateTime.UtcNow);
+
+        Assert.Equal((false, "A NFC-e desta venda ainda está sendo emitida"), (notice!.IsDanger, notice.Title));
+    }
+
+    [Fact]
     public async Task WithoutAnOpenRegister_NothingIsPublished()
     {
         using var db = new TestDatabase();

@@ -41,6 +41,8 @@ public partial class OpenCashRegisterDialog : Window
 
     private async void OpenButton_Click(object sender, RoutedEventArgs e)
     {
+        // Enter runs the default button before the box loses focus: send the typed float first.
+        InitialCashTextBox.GetBindingExpression(System.Windows.Controls.TextBox.TextProperty)?.UpdateSource();
         var success = await _viewModel.OpenCashRegister();
         if (success)
         {

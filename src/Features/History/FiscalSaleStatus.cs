@@ -11,10 +11,7 @@ public enum FiscalSaleStatus
     InProgress,
     Authorized,
     Cancelled,
-    Failed,
-    /// <summary>Emissão pendente ou em processamento (SaleCancellationNotice).</summary>
-    Pending,
-    Processing
+    Failed
 }
 
 /// <summary>Situação de sincronização de uma venda no histórico.</summary>

@@ -36,14 +36,13 @@ public sealed record SaleCancellationNotice(bool IsDanger, string Title, string 
 	/// </summary>
 	public static SaleCancellationNotice? For( FiscalSaleStatus status, LocalFiscalDocument? document, DateTime utcNow )
 	{
-		// Only Pending, Processing and Authorized produce a notice; every other status returns
+		// Only InProgress and Authorized produce a notice; every other status returns
 		// null, so a new status stays silent until it gets its own case.
 		switch ( status )
 		{
 			// O cancelamento leva um aviso simples: se a emissão acabar autorizada depois, o cancelamento
 			// pós-autorização é tratado pela regra de janela abaixo.
-			case FiscalSaleStatus.Pending:
-			case FiscalSaleStatus.Processing:
+			case FiscalSaleStatus.InProgress:
 				return new SaleCancellationNotice( IsDanger: false,
 					Title: "A NFC-e desta venda ainda está sendo emitida",
 					Detail: "Ao cancelar a venda, a nota não é emitida ou, se já tiver sido autorizada, é cancelada na SEFAZ." );
