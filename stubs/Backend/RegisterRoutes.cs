@@ -47,7 +47,7 @@ public static class RegisterRoutes
     }
 
     static PosTerminalResponse Terminal(State s, Terminal t) =>
-        new(t.Id, s.Store.StoreId, t.Name, t.MachineIdentifier, t.DeactivatedAt is null ? "Active" : "Inactive", t.CreatedAt, t.DeactivatedAt);
+        new(t.Id, s.Store.StoreId, t.Name, t.MachineIdentifier, t.DeactivatedAt is null ? "Active" : "Inactive", t.CreatedAt, t.DeactivatedAt, t.PrinterConfig);
 
     static IResult CreateTerminal(CreatePosTerminalRequest req, State s)
     {

@@ -4,6 +4,7 @@ using System.Text.Json;
 using Brilalin.LordaZo.Core.Models.CashRegister;
 using Brilalin.LordaZo.Core.Models.Delivery;
 using Brilalin.LordaZo.Core.Models.Kitchen;
+using Brilalin.LordaZo.Core.Models.PosTerminal;
 using Brilalin.LordaZo.Core.Models.Products;
 using Brilalin.LordaZo.Core.Models.Sync;
 using Brilalin.LordaZo.Core.Models.Sync.EventPayloads;
@@ -37,6 +38,7 @@ public sealed class Terminal
     public string Name = "", MachineIdentifier = "";
     public DateTime CreatedAt;
     public DateTime? DeactivatedAt;
+    public PrinterConfigResponse? PrinterConfig;
 }
 
 public sealed class Register
