@@ -881,7 +881,7 @@ namespace Brilalin.LordaZo.Features.POS
                     ProductName = ci.ProductName,
                     Quantity = ci.Quantity,
                     VariationText = ci.VariationText,
-                    Addons = ci.SelectedAddons?.Select(a => a.Quantity > 1 ? $"{a.Addon.AddonProductName} x{a.Quantity}" : a.Addon.AddonProductName).ToList(),
+                    Addons = ci.SelectedAddons?.Select(a => SaleReprint.AddonLabel(a.Addon.AddonProductName, a.Quantity)).ToList(),
                     ComboComponents = ci.ComboComponents.Any() ? ci.ComboComponents.Select(c => c.Summary).ToList() : null
                 }).ToList()
             };

@@ -906,7 +906,7 @@ public partial class PaymentViewModel : ObservableObject
                                 ProductName = ci.ProductName,
                                 Quantity = ci.Quantity,
                                 VariationText = ci.VariationText,
-                                Addons = ci.SelectedAddons?.Select(a => a.Quantity > 1 ? $"{a.Addon.AddonProductName} x{a.Quantity}" : a.Addon.AddonProductName).ToList(),
+                                Addons = ci.SelectedAddons?.Select(a => SaleReprint.AddonLabel(a.Addon.AddonProductName, a.Quantity)).ToList(),
                                 ComboComponents = ci.ComboComponents.Any()
                                     ? ci.ComboComponents.Select(c => c.Summary).ToList()
                                     : null
@@ -937,7 +937,7 @@ public partial class PaymentViewModel : ObservableObject
                             UnitPrice = ci.UnitPrice,
                             TotalPrice = ci.Subtotal,
                             VariationText = ci.VariationText,
-                            Addons = ci.SelectedAddons?.Select(a => a.Quantity > 1 ? $"{a.Addon.AddonProductName} x{a.Quantity}" : a.Addon.AddonProductName).ToList()
+                            Addons = ci.SelectedAddons?.Select(a => SaleReprint.AddonLabel(a.Addon.AddonProductName, a.Quantity)).ToList()
                         }).ToList(),
                         SubTotal = CartItems.Sum(ci => ci.Subtotal),
                         DeliveryFee = _deliveryFee,

@@ -163,7 +163,10 @@ public static class SaleReprint
     /// Returns null instead of an empty list so that builders can skip the add-on block entirely.
     /// </summary>
     private static List<string>? AddonNames(List<AddonData>? addons) =>
-        addons is { Count: > 0 } ? addons.Select(a => a.Quantity > 1 ? $"{a.Name} x{a.Quantity}" : a.Name).ToList() : null;
+        addons is { Count: > 0 } ? addons.Select(a => AddonLabel(a.Name, a.Quantity)).ToList() : null;
+
+    /// <summary>Add-on line of the kitchen ticket and receipt: "Bacon extra x2", or the name alone for one.</summary>
+    public static string AddonLabel(string name, int quantity) => quantity > 1 ? $"{name} x{quantity}" : name;
 
     /// <summary>Linha de componente do combo: "[Qtd]x Nome (variação, +adicional)".</summary>
     private static string ComboSummary(ComboComponentData component, Func<Guid, ProductDetailDto?> catalog)
