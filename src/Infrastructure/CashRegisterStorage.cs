@@ -1,7 +1,4 @@
 using System.IO;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
 
 namespace Brilalin.LordaZo.Infrastructure;
 
@@ -25,14 +22,7 @@ public class CashRegisterStorage
 
     public void SaveCashRegisterId(Guid cashRegisterId, bool isOwner, Guid? ownerUserId)
     {
-        var json = JsonSerializer.Serialize(new CashRegisterData(cashRegisterId, isOwner, ownerUserId));
-        var encrypted = ProtectedData.Protect(Encoding.UTF8.GetBytes(json), null, DataProtectionScope.CurrentUser);
-        var dir = Path.GetDirectoryName(_storageFile);
-        if (!string.IsNullOrEmpty(dir))
-        {
-            Directory.CreateDirectory(dir);
-        }
-        File.WriteAllBytes(_storageFile, encrypted);
+        ProtectedJsonFile.Write(_storageFile, new CashRegisterData(cashRegisterId, isOwner, ownerUserId));
     }
 
     public bool HasCashRegisterId() => Load() is not null;
@@ -57,23 +47,7 @@ public class CashRegisterStorage
     /// <summary>
     /// Null when nothing was saved or the file can't be decrypted or parsed.
     /// </summary>
-    private CashRegisterData? Load()
-    {
-        if (!File.Exists(_storageFile))
-        {
-            return null;
-        }
-
-        try
-        {
-            var decrypted = ProtectedData.Unprotect(File.ReadAllBytes(_storageFile), null, DataProtectionScope.CurrentUser);
-            return JsonSerializer.Deserialize<CashRegisterData>(Encoding.UTF8.GetString(decrypted));
-        }
-        catch
-        {
-            return null;
-        }
-    }
+    private CashRegisterData? Load() => ProtectedJsonFile.Read<CashRegisterData>(_storageFile);
 
     private record CashRegisterData(Guid CashRegisterId, bool IsOwner, Guid? OwnerUserId);
 }

@@ -1,8 +1,3 @@
-using System.IO;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
-
 namespace Brilalin.LordaZo.Infrastructure;
 
 /// <summary>
@@ -25,33 +20,11 @@ public class DeliverySoundPreferenceStorage
 
     public void SaveMuted(bool muted)
     {
-        var encrypted = ProtectedData.Protect(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(muted)), null, DataProtectionScope.CurrentUser);
-        var dir = Path.GetDirectoryName(_storageFile);
-        if (!string.IsNullOrEmpty(dir))
-        {
-            Directory.CreateDirectory(dir);
-        }
-        File.WriteAllBytes(_storageFile, encrypted);
+        ProtectedJsonFile.Write(_storageFile, muted);
     }
 
     /// <summary>
     /// Not muted when nothing was saved or the file can't be read.
     /// </summary>
-    public bool LoadMuted()
-    {
-        if (!File.Exists(_storageFile))
-        {
-            return false;
-        }
-
-        try
-        {
-            var decrypted = ProtectedData.Unprotect(File.ReadAllBytes(_storageFile), null, DataProtectionScope.CurrentUser);
-            return JsonSerializer.Deserialize<bool>(Encoding.UTF8.GetString(decrypted));
-        }
-        catch
-        {
-            return false;
-        }
-    }
+    public bool LoadMuted() => ProtectedJsonFile.Read<bool>(_storageFile);
 }

@@ -1,7 +1,4 @@
 using System.IO;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
 
 namespace Brilalin.LordaZo.Infrastructure;
 
@@ -25,36 +22,13 @@ public class PosTerminalStorage
 
     public void SaveTerminal(TerminalBinding binding)
     {
-        var json = JsonSerializer.Serialize(binding);
-        var encrypted = ProtectedData.Protect(Encoding.UTF8.GetBytes(json), null, DataProtectionScope.CurrentUser);
-        var dir = Path.GetDirectoryName(_storageFile);
-        if (!string.IsNullOrEmpty(dir))
-        {
-            Directory.CreateDirectory(dir);
-        }
-        File.WriteAllBytes(_storageFile, encrypted);
+        ProtectedJsonFile.Write(_storageFile, binding);
     }
 
     /// <summary>
     /// Null when no terminal was bound or the file can't be decrypted or parsed.
     /// </summary>
-    public TerminalBinding? LoadTerminal()
-    {
-        if (!File.Exists(_storageFile))
-        {
-            return null;
-        }
-
-        try
-        {
-            var decrypted = ProtectedData.Unprotect(File.ReadAllBytes(_storageFile), null, DataProtectionScope.CurrentUser);
-            return JsonSerializer.Deserialize<TerminalBinding>(Encoding.UTF8.GetString(decrypted));
-        }
-        catch
-        {
-            return null;
-        }
-    }
+    public TerminalBinding? LoadTerminal() => ProtectedJsonFile.Read<TerminalBinding>(_storageFile);
 
     public void Clear()
     {
