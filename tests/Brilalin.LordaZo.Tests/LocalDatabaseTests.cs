@@ -211,5 +211,9 @@ public class LocalDatabaseTests
         Assert.Equal(2, documents.Count);
         Assert.Equal("Authorized", documents["o1"].Status);
         Assert.Equal("Pending", documents["o2"].Status);
+
+        // Two versions of one new order in the same batch: the newer one is kept.
+        await db.Scoped<IFiscalDocumentCacheRepository>().UpsertAsync([Doc("o3", "Pending", t0), Doc("o3", "Authorized", t0.AddMinutes(1))]);
+        Assert.Equal("Authorized", (await db.Scoped<IFiscalDocumentCacheRepository>().GetByOrderIdAsync("o3"))?.Status);
     }
 }

@@ -24,9 +24,11 @@ namespace Brilalin.LordaZo.Core.Data.Repositories
         {
             foreach (var incoming in documents)
             {
-                // Looks up by OrderId in the database, so two incoming items with the same new
-                // OrderId are both added, not merged.
-                var existing = await _ctx.LocalFiscalDocuments
+                // Looks up by OrderId among documents already tracked in this batch, then in the
+                // database, so two incoming items with the same new OrderId are merged.
+                var existing = _ctx.LocalFiscalDocuments.Local
+                    .FirstOrDefault(d => d.OrderId == incoming.OrderId)
+                    ?? await _ctx.LocalFiscalDocuments
                     .FirstOrDefaultAsync(d => d.OrderId == incoming.OrderId, ct);
 
                 if (existing == null)
