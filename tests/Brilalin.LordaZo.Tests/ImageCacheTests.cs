@@ -28,6 +28,8 @@ public class ImageCacheTests
         Assert.Equal(path, images.GetCachedImagePath(id));
         Assert.True(images.IsCachedForSource(id, "/images/products/suco.png"));
         Assert.False(images.IsCachedForSource(id, "/images/products/suco.png?v=2"));
+        // A versioned link keeps the file's own extension.
+        Assert.Equal(".png", Path.GetExtension(await images.DownloadAndCacheImageAsync(id, "/images/products/suco.png?v=2")));
     }
 
     [Fact]

@@ -63,9 +63,10 @@ public static class ImageCacheLayout
 
     public static string FallbackExtension(string imageUrl)
     {
-        // Path.GetExtension keeps any query string after the extension, so a URL ending in "?v=2"
-        // yields a dotted extension that still includes it.
-        var extension = Path.GetExtension(imageUrl);
+        // Path.GetExtension keeps any query string after the extension, so the query and fragment
+        // are cut off first and a URL ending in "?v=2" still yields just the dotted extension.
+        var end = imageUrl.IndexOfAny(['?', '#']);
+        var extension = Path.GetExtension(end >= 0 ? imageUrl[..end] : imageUrl);
         return string.IsNullOrWhiteSpace(extension) ? ".jpg" : extension;
     }
 }
