@@ -133,7 +133,7 @@ public class PrintingTests
     /// <summary>Takes the ESC * bit-image bands (between ESC 3 and ESC 2) out of the stream, as rows of dots.</summary>
     private static (byte[] Text, List<bool[]> Dots) SplitQrImage(byte[] bytes)
     {
-        var start = bytes.AsSpan().IndexOf(new byte[] { 0x1B, 0x33, 17 });
+        var start = bytes.AsSpan().IndexOf(new byte[] { 0x1B, 0x33, 24 });
         var i = start + 3;
         var dots = new List<bool[]>();
         while (bytes[i] == 0x1B && bytes[i + 1] == 0x2A)

@@ -29,7 +29,7 @@ public static class DanfeNfceBuilder
     /// Line spacing for the QR bit-image bands, set by ESC 3 and restored by ESC 2 after the last
     /// band.
     /// </summary>
-    private const byte BandFeed = 17;
+    private const byte BandFeed = 24;
 
     static DanfeNfceBuilder()
     {
