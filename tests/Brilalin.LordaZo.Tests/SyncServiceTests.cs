@@ -148,6 +148,18 @@ public class SyncServiceTests
     }
 
     [Fact]
+    public async Task AHardSyncWhoseDownloadFails_IsNotReportedDone()
+    {
+        using var db = new TestDatabase();
+        db.Backend.Handler.On(HttpMethod.Get, "/sync/updates", HttpStatusCode.ServiceUnavailable);
+
+        var result = await db.Get<ISyncService>().HardSyncAsync(Guid.NewGuid());
+
+        Assert.False(result.Success);
+        Assert.Single(db.Backend.Handler.RequestsTo("/sync/updates"));
+    }
+
+    [Fact]
     public async Task FullSync_RecordsAServerCancelOnce_AsAnAlreadySyncedEvent()
     {
         using var db = new TestDatabase();

@@ -39,6 +39,8 @@ public class SyncService : ISyncService
     private readonly IMessenger _messenger;
     private string? _lastCompatibilityNotice;
     private bool _compatibilityNoticePublished;
+    // Set when the most recent reference-data fetch got no answer or ended in an exception.
+    private bool _lastFetchFailed;
     private readonly ISessionService _sessionService;
     private readonly TokenStorage _tokenStorage;
     private readonly IDbContextFactory<PosLocalDbContext> _dbFactory;
@@ -381,6 +383,7 @@ public class SyncService : ISyncService
         IProgress<SyncProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
+        _lastFetchFailed = false;
         try
         {
             // Quando since é null, use uma data muito antiga para forçar sync completo
@@ -424,6 +427,7 @@ public class SyncService : ISyncService
 
             if (response == null)
             {
+                _lastFetchFailed = true;
                 return false;
             }
 
@@ -627,10 +631,12 @@ public class SyncService : ISyncService
         }
         catch (HttpRequestException)
         {
+            _lastFetchFailed = true;
             return false;
         }
         catch (Exception)
         {
+            _lastFetchFailed = true;
             return false;
         }
     }
@@ -949,6 +955,10 @@ public class SyncService : ISyncService
             // clears the remembered state.
             var updated = await FetchReferenceDataFromBackendAsync(storeId, since: null, progress: progress, cancellationToken: cancellationToken);
             result.ReferenceDataUpdated = updated;
+            if (_lastFetchFailed)
+            {
+                throw new InvalidOperationException("Não foi possível baixar os dados do servidor.");
+            }
             result.Success = true;
             // A hard sync pushes no events, so pending events remain queued for the next cycle.
             result.EventsSynced = 0;
