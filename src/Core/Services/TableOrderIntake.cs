@@ -102,8 +102,8 @@ public static class TableOrderIntake
             ProductName = item.ProductName,
             Quantity = item.Quantity,
             VariationText = NullIfBlank(selection.Variation?.VariationValue),
-            Addons = selection.Addons is { Count: > 0 }
-                ? selection.Addons.Select(a => DescribeAddon(a.Name, a.Quantity)).ToList()
+            Addons = selection.Addons?.Any(a => a.Quantity > 0) == true
+                ? selection.Addons.Where(a => a.Quantity > 0).Select(a => DescribeAddon(a.Name, a.Quantity)).ToList()
                 : null,
             ComboComponents = selection.ComboComponents is { Count: > 0 }
                 ? selection.ComboComponents.Select(DescribeComponent).ToList()
@@ -129,10 +129,10 @@ public static class TableOrderIntake
             label = $"{label} ({component.Variation.VariationValue})";
         }
 
-        if (component.Addons is { Count: > 0 })
+        if (component.Addons?.Any(a => a.Quantity > 0) == true)
         {
             // For example, the result reads "2x Burger (Large): Bacon, 2x Cheese".
-            label = $"{label}: {string.Join(", ", component.Addons.Select(a => DescribeAddon(a.Name, a.Quantity)))}";
+            label = $"{label}: {string.Join(", ", component.Addons.Where(a => a.Quantity > 0).Select(a => DescribeAddon(a.Name, a.Quantity)))}";
         }
 
         return label;
