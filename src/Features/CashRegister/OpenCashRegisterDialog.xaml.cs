@@ -74,10 +74,11 @@ public partial class OpenCashRegisterDialog : Window
 
     private void InitialCashTextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
     {
-        // Only allow digits and decimal separators
-        var regex = new System.Text.RegularExpressions.Regex("^[0-9,\\.]+$");
-        // This checks only the typed characters, so both comma and dot pass as decimal separators,
-        // e.g. "12,50" or "12.50".
+        // Only allow digits and the decimal separator of the culture the binding converts with
+        var separator = ((FrameworkElement)sender).Language.GetEquivalentCulture().NumberFormat.NumberDecimalSeparator;
+        var regex = new System.Text.RegularExpressions.Regex("^[0-9" + System.Text.RegularExpressions.Regex.Escape(separator) + "]+$");
+        // This checks only the typed characters, so only that culture's decimal separator passes,
+        // e.g. "12,50" or "12.50" depending on the culture.
         e.Handled = !regex.IsMatch(e.Text);
     }
 }
