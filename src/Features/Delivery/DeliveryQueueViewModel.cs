@@ -139,6 +139,9 @@ public partial class DeliveryQueueViewModel : ObservableObject
     /// screen opened would otherwise ring at once, not when they actually arrive.</summary>
     private bool _firstLoad = true;
 
+    /// <summary>Counts started polls, so only the most recent one applies its reply.</summary>
+    private int _pollSequence;
+
     public bool HasOpenSession => Session?.IsOpen ?? false;
 
     public bool IsAcceptingOrders => Session?.IsAcceptingOrders ?? false;
@@ -213,7 +216,10 @@ public partial class DeliveryQueueViewModel : ObservableObject
 
         // A null queue means the server could not be reached. The last board stays as it was and
         // is only flagged, so connectivity loss never empties it.
+        var pollId = ++_pollSequence;
         var queue = await _deliveryService.PollQueueAsync(storeId);
+        // A reply from a poll that a newer one has overtaken is dropped, so the board never goes back.
+        if (pollId != _pollSequence) return;
         if (queue is null)
         {
             IsUnavailable = true;
