@@ -604,7 +604,7 @@ public partial class ProductWizardDialogViewModel : ObservableObject
             var matchingVariation = item.VariationId.HasValue
                 ? Variations.FirstOrDefault(v => !v.IsBaseProduct && v.Variation.Id == item.VariationId)
                 : Variations.FirstOrDefault(v => v.IsBaseProduct);
-            if (matchingVariation != null) matchingVariation.IsSelected = true;
+            if (matchingVariation != null) OnVariationSelected(matchingVariation);
         }
 
         foreach (var step in Steps)
