@@ -171,11 +171,13 @@ public partial class TableTabsViewModel : ObservableObject
 
     private void ShowTabs(List<TableTabDto> tabs)
     {
-        // The cards are rebuilt on every poll, so IsAcknowledged is not carried over; only orders
-        // confirmed in this poll are marked.
+        // The cards are rebuilt on every poll, so IsAcknowledged is carried over from the previous
+        // cards; orders confirmed in this poll are marked afterwards.
+        var acknowledged = Tabs.SelectMany(t => t.Orders).Where(o => o.IsAcknowledged).Select(o => o.Dto.OrderId).ToList();
         Tabs.Clear();
         foreach (var tab in tabs.OrderBy(t => t.TableNumber))
             Tabs.Add(new TableTabCard(tab));
+        MarkAcknowledged(acknowledged);
 
         OpenTabsCount = Tabs.Count;
         OnPropertyChanged(nameof(IsEmpty));
