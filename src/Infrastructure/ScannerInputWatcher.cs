@@ -80,7 +80,7 @@ public class ScannerInputWatcher
 
         // Leitores emitem o código TODO em velocidade de máquina: gap longo = digitação
         // humana começando do zero. Tratado "antes do append", para NÃO dropar o primeiro
-        // dígito do código (cenário "digito e escaneio na sequência", push 708902976, v1.9.13).
+        // dígito do código (cenário "digito e escaneio na sequência").
         if (_buffer.Length > 0 && ElapsedMs(_lastKeystrokeTimestamp, timestamp) > Preferences.InterKeyTimeoutMs)
         {
             _buffer.Clear();

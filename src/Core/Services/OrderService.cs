@@ -37,7 +37,7 @@ public class OrderService : IOrderService
         Guid? customerOrderId = null)
         => CreateOrderCoreAsync(Guid.NewGuid(), items, payments, emitFiscalDocument, deliveryFee, customerOrderId, null);
 
-    // #107 – variante que aceita TableSaleLink para vincular o OrderCreated às vendas de mesa.
+    // Variante que aceita TableSaleLink para vincular o OrderCreated às vendas de mesa.
     public Task<Guid> CreateOrderAsync(
         List<CartItemDto> items,
         List<PaymentData>? payments,
@@ -47,7 +47,7 @@ public class OrderService : IOrderService
         TableSaleLink? tableSale)
         => CreateOrderCoreAsync(Guid.NewGuid(), items, payments, emitFiscalDocument, deliveryFee, customerOrderId, tableSale);
 
-    // #108: cria a venda de mesa com o OrderId JÁ reservado no checkout, para o bill
+    // Cria a venda de mesa com o OrderId JÁ reservado no checkout, para o bill
     // imprimido na entrada da comanda conter o MESMO DocumentId do Document canônico.
     public Task<Guid> CreateOrderWithIdAsync(
         Guid orderId,
@@ -87,14 +87,14 @@ public class OrderService : IOrderService
                 CashierId = _sessionService.UserId ?? Guid.Empty,
                 EmitFiscalDocument = emitFiscalDocument,
                 DeliveryFee = deliveryFee,
-                // Fase H / H6.10 – vincula o OrderCreated ao EVENTO CustomerOrderCreated
+                // Vincula o OrderCreated ao EVENTO CustomerOrderCreated
                 // de origem (propagado pelo orchestrator do sync via reverse-lookup), ou null
                 // em venda-balcão. Projetores for-each seguram até a CO aterrissar.
                 CustomerOrderId = customerOrderId,
-                // #107 – vincula o OrderCreated diretamente às vendas de mesa para que
+                // Vincula o OrderCreated diretamente às vendas de mesa para que
                 // o OrderProjector leia direto da tabela TableOrders sem reconstruir por PayloadJson.
                 // TableTabId carrega o Guid da comanda da mesa (antes ficava null e era sempre null
-                // no SQL – G2-R4 corrige aqui).
+                // no SQL).
                 TableTabId = tableSale?.TableTabId,
                 TableOrderIds = tableSale?.TableOrderIds.ToList(),
                 OrderItems = items.Select(MapToOrderItemData).ToList()
@@ -185,7 +185,7 @@ public class OrderService : IOrderService
                         VariationId = c.SelectedVariation.Id,
                         VariationType = c.SelectedVariation.VariationType,
                         VariationValue = c.SelectedVariation.VariationValue,
-                        // Fase F / #89 – combos com preço fixo ignoram o update da variação:
+                        // Combos com preço fixo ignoram o update da variação:
                         // zera o ajuste preservando SelectedVariation (destino do estoque).
                         PriceAdjustment = c.VariationIsFixed ? 0m : c.SelectedVariation.PriceAdjustment,
                     },

@@ -11,8 +11,8 @@ namespace Brilalin.LordaZo.Core.Services;
 /// <param name="Abandoned">Dentre os acima, quantos atingiram o limite de tentativas e
 /// pararam de ser considerados pendentes (nem o sync nem o count os incluem).</param>
 /// <param name="CashMovements">Dentre os 'Total', quantos são movimentações de caixa
-/// (CashMovementRecorded: sangria/suprimento). Substituem o saque automático (removido
-/// em 1.9.13) e precisam aparecer na mensagem de aviso — a verificação de pendência
+/// (CashMovementRecorded: sangria/suprimento). Substituem o saque automático (removido)
+/// e precisam aparecer na mensagem de aviso — a verificação de pendência
 /// continua pegando QUALQUER evento não-sincronizado, estas entram no 'Total'.</param>
 public sealed record PendingSalesSummary(int Total, int Abandoned, int CashMovements = 0)
 {
@@ -28,9 +28,9 @@ public sealed record PendingSalesSummary(int Total, int Abandoned, int CashMovem
 /// no brilalin-cylatix-desktop.Tests. A decisão "eventos reais vs. rótulos" é o ponto crítico:
 /// usar o rótulo errado faria a tela de fechamento nunca abrir.
 ///
-/// Desde 1.9.13 o conjunto de detecção é {OrderCreated, OrderCancelled} — igual ao da
-/// RECONCILIAÇÃO (ClosingCheckCalculator). O antes vigente ({OrderCreated, CashWithdrawalMade}
-/// na linha 1.9.1) contradizia a reconciliação desde a 1.9.6 (que aceita OrderCancelled) e,
+/// O conjunto de detecção é {OrderCreated, OrderCancelled} — igual ao da
+/// RECONCILIAÇÃO (ClosingCheckCalculator). O antes vigente ({OrderCreated, CashWithdrawalMade})
+/// contradizia a reconciliação (que aceita OrderCancelled) e,
 /// pior, nunca detectava a 2ª metade de pendência do domínio de dinheiro: uma venda em
 /// dinheiro recebida com rede caída é salva offline ANTES de ser notificada, e o evento de
 /// sangria dela bate na mesma rede caída — vendas pendentes eram invisíveis à tela.
@@ -88,9 +88,9 @@ public static class PendingSalesGuard
         // one pending item is a cash movement.
         var many = summary.Total > 1;
         // Sangria/suprimento são pendências de caixa comuns (substituíram o saque
-        // automático, removido em 1.9.13): explicitá-las na mensagem de aviso e — quando
+        // automático, removido): explicitá-las na mensagem de aviso e — quando
         // há MISTURA com vendas — dar o rótulo unificado do domínio de dinheiro,
-        // alinhado ao ImportResultDialog da importação (1.9.10). Com vendas puras o texto
+        // alinhado ao ImportResultDialog da importação. Com vendas puras o texto
         // fica bit-a-bit igual ao de sempre.
         var base_ = summary.CashMovements == 0
             ? (many ? $"{summary.Total} vendas deste caixa" : "1 venda deste caixa")

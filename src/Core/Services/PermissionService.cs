@@ -9,7 +9,7 @@ public class PermissionService : IPermissionService
     private readonly ISessionService _sessionService;
 
     /// <summary>
-    /// Feature → nível mínimo (espelho do servidor; ADR-001 / Fase A).
+    /// Feature → nível mínimo (espelho do servidor).
     /// </summary>
     private static readonly Dictionary<PermissionFeature, UserRole> FeatureMinLevel = new()
     {
@@ -27,9 +27,9 @@ public class PermissionService : IPermissionService
 
         [PermissionFeature.EventLog] = UserRole.Leader,
         [PermissionFeature.PrinterSetup] = UserRole.Leader,
-        // PDV081 — painel Líder/Admin; gate REAL no painel (canAccessLeaderArea).
+        // Painel Líder/Admin; gate REAL no painel (canAccessLeaderArea).
         // A entrada "Líder" aparece desde Operator pela lógica inclusiva
-        // CanExecuteIfHasPermission do CanInAuthorizeCodeConverter (FA5).
+        // CanExecuteIfHasPermission do CanInAuthorizeCodeConverter.
         [PermissionFeature.LeaderArea] = UserRole.Leader,
         [PermissionFeature.AdminPanel] = UserRole.Admin,
 

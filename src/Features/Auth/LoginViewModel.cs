@@ -158,7 +158,7 @@ public partial class LoginViewModel : ObservableObject
                 return;
             }
 
-            // A partir do v1.9.8: primeiro tenta carregar binding persistido do terminal.
+            // Primeiro tenta carregar binding persistido do terminal.
             // Se existir, pula o primeiro-lançamento — identidade do terminal é estável.
             var binding = _terminalStorage.LoadTerminal();
             if (binding != null)

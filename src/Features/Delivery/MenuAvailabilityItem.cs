@@ -4,8 +4,7 @@ using Brilalin.LordaZo.Core.Delivery;
 namespace Brilalin.LordaZo.Features.Delivery;
 
 /// <summary>
-/// Linha comum da tela de disponibilidade do cardápio — produto ou adicional
-/// (DEL-13).
+/// Linha comum da tela de disponibilidade do cardápio — produto ou adicional.
 /// </summary>
 public abstract partial class MenuAvailabilityItem : ObservableObject
 {

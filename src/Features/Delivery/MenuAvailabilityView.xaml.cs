@@ -5,7 +5,7 @@ using Brilalin.LordaZo.Core.Delivery;
 namespace Brilalin.LordaZo.Features.Delivery;
 
 /// <summary>
-/// Tela de disponibilidade do cardápio (DEL-13) — o gerente marca produtos e
+/// Tela de disponibilidade do cardápio — o gerente marca produtos e
 /// adicionais como esgotado. Ao abrir, o foco vai para a busca.
 /// </summary>
 public partial class MenuAvailabilityView : UserControl

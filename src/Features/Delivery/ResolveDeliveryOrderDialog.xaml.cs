@@ -60,7 +60,7 @@ public partial class ResolveDeliveryOrderDialog : Window
         // not stored.
         var reason = ReasonBox.Text.Trim();
 
-        // DEL-12: a recusa/cancelamento so passa com motivo.
+        // A recusa/cancelamento so passa com motivo.
         if (reason.Length < 3)
         {
             ErrorText.Text = "Informe um motivo com pelo menos 3 caracteres.";

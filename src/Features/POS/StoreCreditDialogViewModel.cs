@@ -96,7 +96,7 @@ public partial class StoreCreditDialogViewModel : ObservableObject
 
     partial void OnCodeInputChanged(string value)
     {
-        // A loaded credit is dropped only when the normalized code really differs. Line 369
+        // A loaded credit is dropped only when the normalized code really differs. The lookup
         // rewrites CodeInput into display form, and that rewrite must not discard the credit just
         // found.
         if (Credit is not null

@@ -26,7 +26,7 @@ public class LocalFiscalDocument
     /// Espelho da API (<c>FiscalEmissionType</c>): <c>Automatic</c> | <c>Manual</c>.
     /// Manual → venda vira VendaPendenteDANFE (cupom físico que identifica o pedido);
     /// Automatic → segue o fluxo online/offline atual (SaleSynced quando emite).
-    /// Vem na resposta de <c>GET /fiscal/documents/status</c> (F5).
+    /// Vem na resposta de <c>GET /fiscal/documents/status</c>.
     /// </summary>
     [MaxLength(30)]
     public string EmissionType { get; set; } = string.Empty;

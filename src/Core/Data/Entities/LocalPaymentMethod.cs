@@ -6,7 +6,7 @@ namespace Brilalin.LordaZo.Core.Data.Entities;
 /// <summary>
 /// Espelho local do `PaymentMethod` da API. Usado no 1º acesso/falha de sync
 /// como fallback para o pagamento de DINHEIRO continuar funcionando offline.
-/// A tabela virá populada pelo sync-client (fase onda 5) — enquanto isso, ao
+/// A tabela virá populada pelo sync-client — enquanto isso, ao
 /// menos o sintético "Dinheiro" existe para não travar o PDV.
 /// </summary>
 [Table("LocalPaymentMethods")]

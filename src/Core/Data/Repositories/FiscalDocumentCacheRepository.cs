@@ -5,7 +5,7 @@ using Brilalin.LordaZo.Core.Data.Entities;
 namespace Brilalin.LordaZo.Core.Data.Repositories
 {
     /// <summary>
-    /// ✅ v1.9.11: Implementação do cache de documentos fiscais (NFCe/NFe).
+    /// Implementação do cache de documentos fiscais (NFCe/NFe).
     /// </summary>
     public class FiscalDocumentCacheRepository : IFiscalDocumentCacheRepository
     {

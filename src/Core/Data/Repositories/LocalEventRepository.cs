@@ -59,7 +59,7 @@ public class LocalEventRepository : ILocalEventRepository
             // cleanup.
             evt.SyncedAt = DateTime.UtcNow;
             evt.LastErrorMessage = null;
-            evt.LeaderPin = null;  // ✅ v1.9.11: limpa pin no sucesso
+            evt.LeaderPin = null;  // limpa pin no sucesso
         }
 
         await _context.SaveChangesAsync();

@@ -33,7 +33,7 @@ public sealed record CashMovementSummary(
         IEnumerable<CashMovementResponse> movements)
     {
         return Sum(movements
-            // Cancelada pelo líder (PDV-833): fica no histórico mas não entra em saldo/totais.
+            // Cancelada pelo líder: fica no histórico mas não entra em saldo/totais.
             .Where(m => m.VoidedAt is null)
             .Select(m => (m.Type, m.Amount)));
     }

@@ -1,6 +1,6 @@
 namespace Brilalin.LordaZo.Core.Models.CashRegister;
 
-/// <param name="ClosingFloat">Valor operacional de troco/fundo da PR-03/PDV-972 que deve permanecer ao adiar a sangria.</param>
+/// <param name="ClosingFloat">Valor operacional de troco/fundo que deve permanecer ao adiar a sangria.</param>
 public record CloseCashRegisterRequest(
     List<PaymentMethodCount> PaymentCounts,
     Guid? PosTerminalId = null,

@@ -52,7 +52,7 @@ public class SyncUpdatesResponse
 
     /// <summary>
     /// Campos de versão mínima do Variants para Desktop e Mobile, e lista de
-    /// terminais outdated para screen-lock (GXX). Null se Variants não configurado.
+    /// terminais outdated para screen-lock. Null se Variants não configurado.
     /// </summary>
     public ClientCompatibilityDto? ClientCompatibility { get; set; }
 }
