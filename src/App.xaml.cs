@@ -425,9 +425,9 @@ public partial class App : Application
 
             // A null result means the token was rejected; the caller then stops the refresh timer
             // and shows login.
-            var login = await authService.GetUserContextAsync();
+            var userContext = await authService.GetUserContextAsync();
 
-            if (login == null)
+            if (userContext == null)
             {
                 // Token expirado ou inválido, usuário precisa fazer login novamente
                 MessageBox.Show(
@@ -439,7 +439,7 @@ public partial class App : Application
             }
 
             // Restaura dados da sessão
-            if (login.Stores == null || login.Stores.Count == 0)
+            if (userContext.Stores == null || userContext.Stores.Count == 0)
             {
                 MessageBox.Show(
                     "Usuário não possui loja associada. Por favor, faça login novamente.",
@@ -450,7 +450,7 @@ public partial class App : Application
             }
 
             // Filter user stores by the stored terminal's store to handle multi-store users correctly
-            var matchingStore = login.Stores.FirstOrDefault(s => s.Id == terminalBinding.StoreId);
+            var matchingStore = userContext.Stores.FirstOrDefault(s => s.Id == terminalBinding.StoreId);
             if (matchingStore is null)
             {
                 // User doesn't have access to the terminal's store anymore
@@ -467,9 +467,9 @@ public partial class App : Application
             // The JWT user id wins over the id in the user context; the context id is used only
             // when there is no saved token or the token yields Guid.Empty.
             var jwtUserId = string.IsNullOrEmpty(accessToken) ? Guid.Empty : JwtHelper.ExtractUserId(accessToken);
-            sessionService.UserId = jwtUserId != Guid.Empty ? jwtUserId : login.Id;
-            sessionService.ApplyUserContext(login);
-            sessionService.CashierName = $"{login.FirstName} {login.LastName}";
+            sessionService.UserId = jwtUserId != Guid.Empty ? jwtUserId : userContext.Id;
+            sessionService.ApplyUserContext(userContext);
+            sessionService.CashierName = $"{userContext.FirstName} {userContext.LastName}";
 
             // Determina a role a partir do JWT salvo.
             if (!string.IsNullOrEmpty(accessToken))

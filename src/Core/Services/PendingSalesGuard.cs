@@ -92,7 +92,7 @@ public static class PendingSalesGuard
         // há MISTURA com vendas — dar o rótulo unificado do domínio de dinheiro,
         // alinhado ao ImportResultDialog da importação. Com vendas puras o texto
         // fica bit-a-bit igual ao de sempre.
-        var base_ = summary.CashMovements == 0
+        var subject = summary.CashMovements == 0
             ? (many ? $"{summary.Total} vendas deste caixa" : "1 venda deste caixa")
             : (many
                 ? $"{summary.Total} operações deste caixa (vendas, sangrias ou suprimentos)"
@@ -101,8 +101,8 @@ public static class PendingSalesGuard
         var lines = new List<string>
         {
             many
-                ? base_ + " ainda não foram enviadas ao servidor."
-                : base_ + " ainda não foi enviada ao servidor."
+                ? subject + " ainda não foram enviadas ao servidor."
+                : subject + " ainda não foi enviada ao servidor."
         };
 
         // With Total 3 and Abandoned 3 the "Todas" line is shown; with Abandoned 1 it reads "1

@@ -146,13 +146,11 @@ public class SyncService : ISyncService
             result.EventsSynced = pushOutcome.Synced;
             result.PushFailed = pushOutcome.Failed;
 
-            // This is still a Guid. It is passed through unchanged as the store id.
-            var storeIdString = storeId;
             var lastSyncTimestamp = await GetLastSyncTimestampAsync(storeId);
 
             // Reference data is fetched even if the push failed. Pending local events do not block
             // the catalog refresh.
-            var updated = await FetchReferenceDataFromBackendAsync(storeIdString, lastSyncTimestamp, activeCashRegisterId, progress, cancellationToken);
+            var updated = await FetchReferenceDataFromBackendAsync(storeId, lastSyncTimestamp, activeCashRegisterId, progress, cancellationToken);
             result.ReferenceDataUpdated = updated;
 
             if (activeCashRegisterId.HasValue)
@@ -199,8 +197,7 @@ public class SyncService : ISyncService
     /// </summary>
     public async Task<int> SyncEventsToBackendAsync(int batchSize = 50, CancellationToken cancellationToken = default)
     {
-        var outcome = (await PushRoundAsync(batchSize, ignoreBackoff: false, cancellationToken: cancellationToken)).Synced;
-        return outcome;
+        return (await PushRoundAsync(batchSize, ignoreBackoff: false, cancellationToken: cancellationToken)).Synced;
     }
 
     /// <summary>
@@ -315,12 +312,12 @@ public class SyncService : ISyncService
                 return new PushRound(0, true, sent);
             }
 
-            var response2 = await response.Content.ReadFromJsonAsync<SyncEventsResponse>(
+            var syncResponse = await response.Content.ReadFromJsonAsync<SyncEventsResponse>(
                 new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
             // A success status with an unreadable body is not counted against the events. Their
             // retry count stays unchanged and the round reports failure.
-            if (response2 == null)
+            if (syncResponse == null)
             {
                 foreach (var localEvent in readyEvents)
                 {
@@ -329,14 +326,14 @@ public class SyncService : ISyncService
                 return new PushRound(0, true, sent);
             }
 
-            if (response2.SuccessfulEventIds.Count > 0)
+            if (syncResponse.SuccessfulEventIds.Count > 0)
             {
-                await eventRepository.MarkEventsAsSyncedAsync(response2.SuccessfulEventIds);
+                await eventRepository.MarkEventsAsSyncedAsync(syncResponse.SuccessfulEventIds);
             }
 
             // Per-event failures reported by the server always raise the retry count. Ids not in
             // this batch are ignored, so a stale or foreign id cannot touch other rows.
-            foreach (var failedEvent in response2.FailedEvents)
+            foreach (var failedEvent in syncResponse.FailedEvents)
             {
                 var localEvent = readyEvents.FirstOrDefault(e => e.EventId == failedEvent.EventId);
                 if (localEvent != null)
@@ -351,7 +348,7 @@ public class SyncService : ISyncService
 
             // The round fails if any event in it failed, even when others succeeded. The drain
             // loop then stops with Failed set.
-            return new PushRound(response2.SuccessfulEventIds.Count, response2.FailedEvents.Count > 0, sent);
+            return new PushRound(syncResponse.SuccessfulEventIds.Count, syncResponse.FailedEvents.Count > 0, sent);
         }
         catch (HttpRequestException)
         {

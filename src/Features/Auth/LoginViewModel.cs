@@ -188,7 +188,7 @@ public partial class LoginViewModel : ObservableObject
                     {
                         // Servidor inacessível — confiar no binding local para permitir login offline.
                         // Não limpa dados. Apenas informa.
-                        var offlineWarning = System.Windows.MessageBox.Show(
+                        var retryAnswer = System.Windows.MessageBox.Show(
                             $"Não foi possível validar o terminal com o servidor.\n\n{validation.ErrorMessage}\n\nDeseja tentar novamente?",
                             "Erro de Comunicação",
                             System.Windows.MessageBoxButton.YesNo,
@@ -196,7 +196,7 @@ public partial class LoginViewModel : ObservableObject
 
                         // Any answer other than Yes keeps the local binding and carries on with
                         // login. Yes ends this attempt so the user can press login again.
-                        if (offlineWarning != System.Windows.MessageBoxResult.Yes)
+                        if (retryAnswer != System.Windows.MessageBoxResult.Yes)
                         {
                             // Continua usando o binding local — segue para o próximo passo.
                         }
@@ -259,7 +259,7 @@ public partial class LoginViewModel : ObservableObject
             var recentlyClosedCrIds = await DrainPendingSyncEventsAsync();
 
             // Try to restore cash register state from local storage
-            bool cashRegisterRestoredFromLocalStorage = false;
+            bool cashRegisterRestored = false;
             // Local storage is tried first. The backend lookup below only runs when nothing was
             // restored here.
             if (_cashRegisterStorage.HasCashRegisterId())
@@ -289,7 +289,7 @@ public partial class LoginViewModel : ObservableObject
                         // The pair is written back so the stored flags match what the session now
                         // holds. An offline restore later will then read the latest values.
                         _cashRegisterStorage.SaveCashRegisterId(storedCashRegisterId.Value, isOwner, ownerUserId);
-                        cashRegisterRestoredFromLocalStorage = true;
+                        cashRegisterRestored = true;
 
                         // The [..8] slice shows only the first eight characters of the Guid's "D"
                         // form. For example, "3f2a9c1e-..." is shown as "3f2a9c1e...".
@@ -317,18 +317,18 @@ public partial class LoginViewModel : ObservableObject
 
             // If not restored from local storage, try restoring from the open-by-store backend endpoint
             // Skip registers that were just closed by the user (pending sync)
-            if (!cashRegisterRestoredFromLocalStorage)
+            if (!cashRegisterRestored)
             {
                 // Registers closed locally but not yet synced are passed in so they are skipped.
                 var resumedFromBackend = await TryResumeCashRegisterFromBackendAsync(recentlyClosedCrIds);
                 if (resumedFromBackend)
                 {
-                    cashRegisterRestoredFromLocalStorage = true;
+                    cashRegisterRestored = true;
                 }
             }
 
             // If still no cash register, show cash register dialog
-            if (!cashRegisterRestoredFromLocalStorage)
+            if (!cashRegisterRestored)
             {
                 var openCashRegisterDialog = _serviceProvider.GetRequiredService<OpenCashRegisterDialog>();
                 var cashRegisterResult = openCashRegisterDialog.ShowDialog();

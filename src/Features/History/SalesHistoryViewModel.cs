@@ -274,17 +274,17 @@ public partial class SalesHistoryViewModel : ObservableObject
     /// </summary>
     internal static void ApplyVariantLabels(SaleHistoryItem sale, Func<Guid, Core.Models.Products.ProductDetailDto?> catalog)
     {
-        var order = sale.Payload?.Order.OrderItems;
+        var orderItems = sale.Payload?.Order.OrderItems;
         // Returns without changes unless at least one item has a variant, so older sales keep
         // their original summary text.
-        if (order == null || !order.Any(i => i.VariantId.HasValue)) return;
+        if (orderItems == null || !orderItems.Any(i => i.VariantId.HasValue)) return;
 
-        sale.ItemsSummary = Core.Variants.SaleItemLabel.Summary(order, catalog);
+        sale.ItemsSummary = Core.Variants.SaleItemLabel.Summary(orderItems, catalog);
         // Payload items and SaleOrderItems are paired by position, up to the shorter list. A blank
         // variant text keeps the label built from the event.
-        for (var i = 0; i < order.Count && i < sale.OrderItems.Count; i++)
+        for (var i = 0; i < orderItems.Count && i < sale.OrderItems.Count; i++)
         {
-            var variant = Core.Variants.SaleItemLabel.VariantText(order[i], catalog);
+            var variant = Core.Variants.SaleItemLabel.VariantText(orderItems[i], catalog);
             if (!string.IsNullOrEmpty(variant)) sale.OrderItems[i].VariationText = variant;
         }
     }

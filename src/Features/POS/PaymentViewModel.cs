@@ -200,8 +200,8 @@ public partial class PaymentViewModel : ObservableObject
         _storeCreditMonitor.Cancel();
         // ToList snapshots the store-credit entries; the holds are released without removing the
         // entries.
-        foreach (var use in PaymentEntries.Where(payment => payment.StoreCredit != null).ToList())
-            ReleaseHold(use.StoreCredit!);
+        foreach (var entry in PaymentEntries.Where(payment => payment.StoreCredit != null).ToList())
+            ReleaseHold(entry.StoreCredit!);
     }
 
     /// <summary>

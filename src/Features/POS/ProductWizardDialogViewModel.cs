@@ -254,19 +254,19 @@ public partial class ProductWizardDialogViewModel : ObservableObject
 
     private void UpdateGroupLimitsForVariation(string? variationValue)
     {
-        foreach (var littleStep in Steps.Where(s => s.StepType == ProductWizardStepType.MultiSelect && s.StepTag != null))
+        foreach (var step in Steps.Where(s => s.StepType == ProductWizardStepType.MultiSelect && s.StepTag != null))
         {
-            littleStep.MaxGroupSelections = WizardStepRules.ResolveStepLimit(_wizardConfig, littleStep.StepTag!, variationValue);
-            var stepAllows = WizardStepRules.StepAllowsRepeat(_wizardConfig, littleStep.StepTag!, variationValue);
-            if (littleStep.Addons == null) continue;
-            foreach (var addon in littleStep.Addons)
+            step.MaxGroupSelections = WizardStepRules.ResolveStepLimit(_wizardConfig, step.StepTag!, variationValue);
+            var stepAllows = WizardStepRules.StepAllowsRepeat(_wizardConfig, step.StepTag!, variationValue);
+            if (step.Addons == null) continue;
+            foreach (var addon in step.Addons)
             {
                 var previous = addon.AllowsRepeat;
                 addon.AllowsRepeat = stepAllows;
                 // A per-addon unit cap applies only when repeats are allowed and the step has no
                 // group limit. A MaxGroupSelections of 0 means the step has no group limit.
-                addon.RepeatUnitCap = stepAllows && littleStep.MaxGroupSelections == 0
-                    ? WizardStepRules.MaxUnitsFor(_wizardConfig, littleStep.StepTag!, variationValue, addon.Addon.MinimumQuantity, addon.Addon.MaximumQuantity)
+                addon.RepeatUnitCap = stepAllows && step.MaxGroupSelections == 0
+                    ? WizardStepRules.MaxUnitsFor(_wizardConfig, step.StepTag!, variationValue, addon.Addon.MinimumQuantity, addon.Addon.MaximumQuantity)
                     : null;
                 // When a variation change turns repeats off, a repeated selection is cut back to a
                 // single portion.
@@ -276,15 +276,15 @@ public partial class ProductWizardDialogViewModel : ObservableObject
                     addon.Quantity = Math.Max(addon.PortionSize, repeatCap / addon.PortionSize * addon.PortionSize);
             }
 
-            if (littleStep.MaxGroupSelections > 0)
+            if (step.MaxGroupSelections > 0)
             {
-                var selectedPortions = littleStep.Addons.Where(a => a.IsSelected).Sum(a => a.Portions);
+                var selectedPortions = step.Addons.Where(a => a.IsSelected).Sum(a => a.Portions);
                 // If the new variation's limit is below what is already chosen, every unlocked
                 // addon in the step is cleared rather than trimmed. Locked addons stay selected
                 // even when they alone exceed the limit.
-                if (selectedPortions > littleStep.MaxGroupSelections)
+                if (selectedPortions > step.MaxGroupSelections)
                 {
-                    foreach (var a in littleStep.Addons.Where(a => !a.Addon.IsLocked))
+                    foreach (var a in step.Addons.Where(a => !a.Addon.IsLocked))
                         a.IsSelected = false;
                 }
             }
@@ -442,14 +442,14 @@ public partial class ProductWizardDialogViewModel : ObservableObject
         var culture = new System.Globalization.CultureInfo("pt-BR");
         string FormatPrice(decimal v) => "R$ " + v.ToString("N2", culture);
 
-        var productStep = Steps.FirstOrDefault(s => s.StepType == ProductWizardStepType.VariationSelection);
+        var variationStep = Steps.FirstOrDefault(s => s.StepType == ProductWizardStepType.VariationSelection);
         var basePrice = _product.Price + _committedExtraPrice + VariationPriceAdjustment;
         var baseName = SelectedVariation != null
             ? SelectedVariation.VariationValue
             : _variationAnswered ? _product.BaseVariationDisplayName : ProductName;
         SummaryGroups.Add(new WizardSummaryGroup
         {
-            Title = productStep?.Title ?? "Produto",
+            Title = variationStep?.Title ?? "Produto",
             Lines = new List<WizardSummaryLine>
             {
                 new WizardSummaryLine { Name = baseName, PriceText = FormatPrice(basePrice), IsBase = true }

@@ -116,28 +116,28 @@ public static class CashRegisterReportBuilder
         }
 
         // --- FUNDO DE CAIXA (abertura / sangrias / suprimentos / esperado / declarado) ---
-        if (data.CashFloat is { } float_)
+        if (data.CashFloat is { } cashFloat)
         {
             Sep('-');
             Txt("FUNDO DE CAIXA");
             // Each float value prints only when present, so a missing value leaves out its line
             // instead of printing zero.
-            if (float_.Opening is { } opening)
+            if (cashFloat.Opening is { } opening)
                 TwoCols("Abertura", FormatSignedCurrency(opening));
-            var movements = float_.Movements;
+            var movements = cashFloat.Movements;
             // Withdrawal and supply totals always print with a fixed sign, with the count of each
             // in the label.
             TwoCols($"Sangrias ({movements.WithdrawalCount})", "-" + FormatCurrency(movements.WithdrawalTotal));
             TwoCols($"Suprimentos ({movements.SupplyCount})", "+" + FormatCurrency(movements.SupplyTotal));
-            if (float_.Expected is { } expected)
+            if (cashFloat.Expected is { } expected)
             {
                 Raw(BOLD_ON);
                 TwoCols("Esperado ao fechar", FormatSignedCurrency(expected));
                 Raw(BOLD_OFF);
             }
-            if (float_.Declared is { } declared)
+            if (cashFloat.Declared is { } declared)
                 TwoCols("Declarado", FormatSignedCurrency(declared));
-            if (float_.Difference is { } difference)
+            if (cashFloat.Difference is { } difference)
                 TwoCols("Diferenca", FormatSignedCurrency(difference));
         }
 
