@@ -552,7 +552,7 @@ public partial class App : Application
                         ? summary.PosTerminalId == terminalBinding.TerminalId
                         : cashRegisterStorage.LoadIsOwner();
                     sessionService.CashRegisterOwnerUserId = summary is not null
-                        ? (Guid?)summary.OwnerId
+                        ? summary.OwnerId
                         : cashRegisterStorage.LoadOwnerUserId();
                     // Re-saving writes back the values just resolved, so the local file follows
                     // the server whenever a summary was returned.

@@ -168,8 +168,6 @@ namespace Brilalin.LordaZo.Infrastructure
                 if (expiresAt == null)
                     return;
 
-                _ = expiresAt.Value - DateTime.UtcNow;
-
                 // TryRefreshTokenAsync only refreshes within the threshold window.
                 await TryRefreshTokenAsync();
 

@@ -543,8 +543,7 @@ public partial class LoginViewModel : ObservableObject
         // alone, without the unsent-open probe.
         if (state is null)
         {
-            var legacyValid = await _cashRegisterService.ValidateLocalCashRegisterAsync(storeId, cashRegisterId);
-            return legacyValid;
+            return await _cashRegisterService.ValidateLocalCashRegisterAsync(storeId, cashRegisterId);
         }
 
         // Check if there's an unsent local CashRegisterOpened event — means the cashier

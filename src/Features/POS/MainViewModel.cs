@@ -1368,9 +1368,8 @@ namespace Brilalin.LordaZo.Features.POS
                 }
             }
 
-            var comboCartItem = CartItemDto.FromCombo(comboDetail, selections, packagingSelection);
             // Combos are always added as a new line and never merged with an existing one.
-            CartViewModel.Items.Add(comboCartItem);
+            CartViewModel.Items.Add(CartItemDto.FromCombo(comboDetail, selections, packagingSelection));
         }
 
         private ProductWizardResult? ShowProductWizardDialog(
@@ -1597,8 +1596,7 @@ namespace Brilalin.LordaZo.Features.POS
                 }
             }
 
-            var cartItem = CartItemDto.FromProductWizardResult(wizardResult, wizardResult.Quantity);
-            CartViewModel.Items.Add(cartItem);
+            CartViewModel.Items.Add(CartItemDto.FromProductWizardResult(wizardResult, wizardResult.Quantity));
         }
 
         private void LoadCashRegisterInfo()
@@ -1684,10 +1682,9 @@ namespace Brilalin.LordaZo.Features.POS
 
                 if (paidTableSale != null && orderId.HasValue)
                 {
-                    var orderIdValue = orderId.Value;
                     // The bill is recorded only when the tab came from a table and an order was
                     // actually created. This call is not awaited.
-                    TableTabsViewModel?.RecordBillAsync(paidTableSale, orderIdValue);
+                    TableTabsViewModel?.RecordBillAsync(paidTableSale, orderId.Value);
                 }
             };
             IsPaymentViewVisible = true;

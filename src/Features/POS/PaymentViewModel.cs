@@ -302,8 +302,7 @@ public partial class PaymentViewModel : ObservableObject
             var storeId = _sessionService.StoreId.Value.ToString();
             var terminalId = _sessionService.PosTerminalId?.ToString();
 
-            var methods = await _paymentMethodCacheRepository.ListAvailableForTerminalAsync(storeId, terminalId);
-            _availablePaymentMethods = methods;
+            _availablePaymentMethods = await _paymentMethodCacheRepository.ListAvailableForTerminalAsync(storeId, terminalId);
             // Rebuilding may move the selection if the current category is not in the seller's
             // catalogue.
             RebuildAvailableCategories();

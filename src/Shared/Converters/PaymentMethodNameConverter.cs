@@ -43,9 +43,8 @@ namespace Brilalin.LordaZo.Shared.Converters
             }
 
             // Se for outro tipo (enum legado ou objeto), serializa para string
-            string? str = value?.ToString();
             // Null yields an empty string rather than null so the bound text is blank.
-            return str ?? string.Empty;
+            return value?.ToString() ?? string.Empty;
         }
 
         public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture)
