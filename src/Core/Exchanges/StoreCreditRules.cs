@@ -1,4 +1,5 @@
 using System.Globalization;
+using Brilalin.LordaZo.Core.Models.CashRegister;
 
 namespace Brilalin.LordaZo.Core.Exchanges;
 
@@ -158,7 +159,7 @@ public static class StoreCreditRules
     /// <summary>
     /// Used by IsCountedAtClose and must stay in step with the store-credit type's value.
     /// </summary>
-    private const int StoreCreditPaymentMethodType = 6;
+    private const int StoreCreditPaymentMethodType = (int)PaymentMethodType.StoreCredit;
     private const string StoreCreditPaymentMethodKey = "StoreCredit";
 
     /// <summary>

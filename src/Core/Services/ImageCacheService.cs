@@ -144,9 +144,9 @@ public class ImageCacheService : IImageCacheService
                 await DerivativeCpuLimit.WaitAsync(ct);
                 try
                 {
-                    // Images are downsized toward 480; a null result keeps the original bytes and
+                    // Images are downsized toward ImageCacheLayout.MaxWidth; a null result keeps the original bytes and
                     // the URL's extension.
-                    derivative = await Task.Run(() => _derivativeGenerator.TryCreate(imageBytes, 480), ct);
+                    derivative = await Task.Run(() => _derivativeGenerator.TryCreate(imageBytes, ImageCacheLayout.MaxWidth), ct);
                 }
                 finally
                 {

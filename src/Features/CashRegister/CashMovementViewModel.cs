@@ -63,7 +63,7 @@ public partial class CashMovementViewModel : ObservableObject
     private bool _isBusy;
 
     /// <summary>Teto de observação.</summary>
-    public int MaxNoteLength => 200;
+    public int MaxNoteLength => CashMovementRules.MaxNoteLength;
 
     public decimal Amount => _amountCents / 100m;
     public string AmountDisplay => Amount.ToString("C2", PtBr);

@@ -50,7 +50,7 @@ public partial class ResolveDeliveryOrderDialog : Window
 
         // The maximum is enforced by the text box itself; the minimum is checked only when
         // confirming.
-        ReasonBox.MaxLength = 300;
+        ReasonBox.MaxLength = DeliveryBoard.ResolutionReasonMaxLength;
         ReasonBox.Focus();
     }
 
@@ -61,7 +61,7 @@ public partial class ResolveDeliveryOrderDialog : Window
         var reason = ReasonBox.Text.Trim();
 
         // A recusa/cancelamento so passa com motivo.
-        if (reason.Length < 3)
+        if (reason.Length < DeliveryBoard.ResolutionReasonMinLength)
         {
             ErrorText.Text = "Informe um motivo com pelo menos 3 caracteres.";
             ReasonBox.Focus();

@@ -200,7 +200,7 @@ public partial class EventLogViewModel : ObservableObject
         {
             syncStatus = SyncStatus.Synced;
         }
-        else if (evt.RetryCount >= 5)
+        else if (evt.RetryCount >= Core.Services.PendingSalesGuard.MaxSyncRetryCount)
         {
             syncStatus = SyncStatus.Failed;
         }

@@ -761,7 +761,7 @@ public partial class SalesHistoryViewModel : ObservableObject
 
         // Five or more retries without a SyncedAt is shown as failed; the count alone decides
         // this, not LastErrorMessage.
-        if (evt.RetryCount >= 5)
+        if (evt.RetryCount >= Core.Services.PendingSalesGuard.MaxSyncRetryCount)
             return SyncStatus.Failed;
 
         return SyncStatus.Pending;

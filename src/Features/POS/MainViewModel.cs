@@ -1965,7 +1965,7 @@ namespace Brilalin.LordaZo.Features.POS
             // OpenTableTab returns null when the open-tab limit of 20 is reached.
             if (TabManager.OpenTableTab(tab.TabId, tab.TableNumber, result.OrderIds, result.Items) == null)
             {
-                MessageBox.Show($"Limite de {20} comandas abertas. Feche uma comanda para cobrar a mesa.",
+                MessageBox.Show($"Limite de {TabManagerViewModel.MaxTabs} comandas abertas. Feche uma comanda para cobrar a mesa.",
                     $"Mesa {tab.TableNumber}", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }

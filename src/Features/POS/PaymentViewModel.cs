@@ -1052,7 +1052,7 @@ public partial class PaymentViewModel : ObservableObject
             "Pix" => (int)PaymentMethodType.Pix,
             "VoucherFood" => (int)PaymentMethodType.VoucherFood,
             "VoucherMeal" => (int)PaymentMethodType.VoucherMeal,
-            _ => 99
+            _ => (int)PaymentMethodType.Other
         };
 
         // The first cached method of the type is used, so with several brands of one type the

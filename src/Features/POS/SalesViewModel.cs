@@ -17,7 +17,7 @@ namespace Brilalin.LordaZo.Features.POS
         private readonly ISessionService _sessionService;
         private Guid? _currentStoreId;
 
-        private const int ProductCardDecodeWidth = 300;
+        private const int ProductCardDecodeWidth = AsyncImage.DecodeWidth;
         private const int PrefetchCount = 12;
 
         [ObservableProperty]

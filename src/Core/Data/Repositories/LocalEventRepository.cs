@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Brilalin.LordaZo.Core.Data.Entities;
+using Brilalin.LordaZo.Core.Services;
 
 namespace Brilalin.LordaZo.Core.Data.Repositories;
 
@@ -30,7 +31,7 @@ public class LocalEventRepository : ILocalEventRepository
     public async Task<List<LocalEvent>> GetUnsyncedEventsAsync(int limit = 200)
     {
         return await _context.LocalEvents
-            .Where(e => e.SyncedAt == null && e.RetryCount < 5)
+            .Where(e => e.SyncedAt == null && e.RetryCount < PendingSalesGuard.MaxSyncRetryCount)
             // Vendas offline têm DeviceSequence preenchido — o sequence é um contador
             // monotônico local do device que reflete a ORDEM causal do dispositivo
             // (OpenRegister → Sale 1 → Sale 2 → CancelRegister). Ordenar por OccurredAt
@@ -197,6 +198,6 @@ public class LocalEventRepository : ILocalEventRepository
         return await _context.LocalEvents
             .CountAsync(e =>
                 e.SyncedAt == null
-                && e.RetryCount < 5);
+                && e.RetryCount < PendingSalesGuard.MaxSyncRetryCount);
     }
 }
