@@ -24,12 +24,9 @@ namespace Brilalin.LordaZo.Core.Data.Repositories
         {
             foreach (var incoming in documents)
             {
-                // Looks up by OrderId among documents already tracked in this batch, then in the
-                // database, so two incoming items with the same new OrderId are merged.
-                var existing = _ctx.LocalFiscalDocuments.Local
-                    .FirstOrDefault(d => d.OrderId == incoming.OrderId)
-                    ?? await _ctx.LocalFiscalDocuments
-                    .FirstOrDefaultAsync(d => d.OrderId == incoming.OrderId, ct);
+                // FindAsync looks up the OrderId key among documents already tracked in this batch
+                // before the database, so two incoming items with the same new OrderId are merged.
+                var existing = await _ctx.LocalFiscalDocuments.FindAsync(new object[] { incoming.OrderId }, ct);
 
                 if (existing == null)
                 {
