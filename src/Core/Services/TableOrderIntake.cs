@@ -102,9 +102,7 @@ public static class TableOrderIntake
             ProductName = item.ProductName,
             Quantity = item.Quantity,
             VariationText = NullIfBlank(selection.Variation?.VariationValue),
-            Addons = selection.Addons?.Any(a => a.Quantity > 0) == true
-                ? selection.Addons.Where(a => a.Quantity > 0).Select(a => DescribeAddon(a.Name, a.Quantity)).ToList()
-                : null,
+            Addons = DescribeAddons(selection.Addons),
             ComboComponents = selection.ComboComponents is { Count: > 0 }
                 ? selection.ComboComponents.Select(DescribeComponent).ToList()
                 : null,
@@ -114,6 +112,15 @@ public static class TableOrderIntake
 
     private static string DescribeAddon(string name, int quantity) =>
         quantity > 1 ? quantity.ToString(CultureInfo.InvariantCulture) + "x " + name : name;
+
+    /// <summary>
+    /// The addons ordered with a quantity above zero, as the cart keeps them; null when none is.
+    /// </summary>
+    private static List<string>? DescribeAddons(List<MenuAddonSelectionDto>? addons)
+    {
+        var described = addons?.Where(a => a.Quantity > 0).Select(a => DescribeAddon(a.Name, a.Quantity)).ToList();
+        return described is { Count: > 0 } ? described : null;
+    }
 
     private static string DescribeComponent(TableComboComponentSelectionDto component)
     {
@@ -129,10 +136,10 @@ public static class TableOrderIntake
             label = $"{label} ({component.Variation.VariationValue})";
         }
 
-        if (component.Addons?.Any(a => a.Quantity > 0) == true)
+        if (DescribeAddons(component.Addons) is { } addons)
         {
             // For example, the result reads "2x Burger (Large): Bacon, 2x Cheese".
-            label = $"{label}: {string.Join(", ", component.Addons.Where(a => a.Quantity > 0).Select(a => DescribeAddon(a.Name, a.Quantity)))}";
+            label = $"{label}: {string.Join(", ", addons)}";
         }
 
         return label;
