@@ -5,7 +5,9 @@ namespace Brilalin.LordaZo.Features.Admin;
 
 public partial class AdminPasswordDialog : Window
 {
-    private const string AdminPassword = "ADMIN_PASSWORD_PLACEHOLDER";
+    // A senha vem da variável de ambiente PDV_ADMIN_PASSWORD, para ser trocada sem recompilar;
+    // sem ela, nenhuma senha abre o painel.
+    private static string? AdminPassword => Environment.GetEnvironmentVariable("PDV_ADMIN_PASSWORD");
 
     /// <summary>
     /// Becomes true only after a matching password. Cancel and closing the window leave it false.
